@@ -1,0 +1,11 @@
+namespace AccountancyBookingLibrary.Entities
+{
+    /// <summary>
+    /// Lists Excel and csv output file kinds.
+    /// </summary>
+    enum FileType
+    {
+        Excel,
+        csv
+    }
+}

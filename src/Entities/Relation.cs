@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+
+namespace AccountancyBookingLibrary.Entities
+{
+    /// <summary>
+    /// Adresses starts as an empty list. The flat address fields exist alongside it.
+    /// </summary>
+    public class Relation
+    {
+        public Relation()
+        {
+            Adresses = new List<Adress>();
+        }
+
+        public string Code { get; set; }
+
+        public string Telephone { get; set; }
+
+        public string Fax { get; set; }
+
+        public string Mobile { get; set; }
+
+        public string Street { get; set; }
+
+        public string HouseNumber { get; set; }
+
+        public string ZipCode { get; set; }
+
+        public string City { get; set; }
+
+        public string Country { get; set; }
+
+        public string Language { get; set; }
+
+        public string Name { get; set; }
+
+        public string ContactPerson { get; set; }
+
+        public string Email { get; set; }
+
+        public string Kvk { get; set; }
+
+        public string Iban { get; set; }
+
+        public string Bic { get; set; }
+
+        public string WebsiteUrl { get; set; }
+
+        public string SearchCode { get; set; }
+
+        public string VatNumber { get; set; }
+
+        public string BankAccount { get; set; }
+
+        public string PaymentTerm { get; set; }
+
+        public List<Adress> Adresses { get; set; }
+
+        public string ClosingAccount { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace AccountancyBookingLibrary.Entities
+{
+    /// <summary>
+    /// Marks a relation as customer or supplier.
+    /// </summary>
+    public enum Relationtype
+    {
+        customer,
+        supplier
+    }
+}
