@@ -17,6 +17,17 @@ namespace AccountancyBookingLibrary.Services.RelationServicesOnly
             Name = SoftwareService.Accountview_CSV_FileService;
         }
 
+        /// <summary>
+        /// This service writes relation files only, so every booking is refused.
+        /// </summary>
+        protected override Task<Result> DoBookingService(Booking booking)
+        {
+            Result result = new Result();
+            result.Valid = false;
+            result.Errors.Add("Boekingen worden niet ondersteund, alleen relatiebestanden");
+            return Task.FromResult(result);
+        }
+
         private List<string> CreateCreditorstrings(List<Relation> relations)
         {
             List<string> result = new List<string>();

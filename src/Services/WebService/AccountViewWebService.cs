@@ -1,9 +1,6 @@
 using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
-using AccountancyBookingLibrary.Services.AccountingSoftware;
 using AccountancyBookingLibrary.Services.Configuration;
-using AccountancyBookingLibrary.Services.ExcelService;
-using AccountancyBookingLibrary.Services.Validation;
 using AccountancyBookingLibrary.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

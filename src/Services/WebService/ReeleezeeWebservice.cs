@@ -3,7 +3,6 @@ using AccountancyBookingLibrary.Interfaces;
 using AccountancyBookingLibrary.ReeleezeeWebserviceReference;
 using AccountancyBookingLibrary.Services.Configuration;
 using AccountancyBookingLibrary.Utilities;
-using AccountancyBookingLibrary.Utilities.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -67,7 +67,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             Name = SoftwareService.VismaEaccounting_webservice;
             // Only this constructor sets RedirectUrl. The authorize URL and the code exchange need
             // it, and the provider requires both to use the same value.
-            RedirectUrl = Extensions.GetCallBackUrl(request);
+            RedirectUrl = request.GetCallBackUrl();
             Setting = VismaSettingProduction;
             if (demo)
             {
