@@ -25,11 +25,12 @@ namespace AccountancyBookingLibrary.Services.FileService
         #endregion
 
         /// <summary>
-        /// Valid is never set here, and there is no try/catch around building the bytes.
+        /// There is no try/catch around building the bytes.
         /// </summary>
         public FileResult CreateFile()
         {
             var returnValue = new FileResult();
+            returnValue.Valid = true;
             returnValue.FileExtension = "xml";
             returnValue.FileName = "Cash";
 
