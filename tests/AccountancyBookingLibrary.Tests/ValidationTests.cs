@@ -2,7 +2,6 @@ using System.Text;
 using System.Threading.Tasks;
 using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
-using AccountancyBookingLibrary.Services.Configuration;
 using Xunit;
 
 namespace AccountancyBookingLibrary.Tests
@@ -60,7 +59,7 @@ namespace AccountancyBookingLibrary.Tests
 
             IBookingService file = BookingServiceFactory.CreateTwinfFieldExcelFileService();
             file.SetBookingType(BookingType.Sales);
-            IBookingService web = BookingServiceFactory.CreateTwinfFieldWebService(new TwinfieldWebServiceConfig { AdministrationCode = "NLA001" });
+            IBookingService web = BookingServiceFactory.CreateMuisWebService("ADM1");
             web.SetBookingType(BookingType.Sales);
 
             Assert.Equal(new[] { "Geen dagboekcode ingevuld", "Geen btwkaart in boekingregels" }, (await file.DoBookingWithValidation(booking)).Errors);

@@ -434,8 +434,10 @@ namespace AccountancyBookingLibrary.Services.WebService
             try
             {
                 await _twinfieldApi.RefreshTokenAsync();
-                // Subscribers are told after every successful refresh, so they can store the
-                // refresh token the client holds at that point.
+                // The refresh token is replaced on every refresh, so the config keeps the new one.
+                // Subscribers are told after every successful refresh and can read it through
+                // GetRefreshToken() to store it.
+                _config.OAuthConfig.RefreshToken = _twinfieldApi.Token.RefreshToken;
                 OnOauthRefreshToken(this, EventArgs.Empty);
 
             }
