@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Threading.Tasks;
 using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
@@ -9,17 +8,10 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// Bookings and relations as a caller fills them. The tests run under the Dutch culture, the
-    /// one the library writes its amounts for.
+    /// Bookings and relations as a caller fills them.
     /// </summary>
     internal static class Sample
     {
-        static Sample()
-        {
-            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("nl-NL");
-            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("nl-NL");
-        }
-
         public static Relation Relation(string code) => new Relation
         {
             Code = code,

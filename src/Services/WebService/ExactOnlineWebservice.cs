@@ -51,20 +51,17 @@ namespace AccountancyBookingLibrary.Services.WebService
         private int Division { get; set; }
 
         /// <summary>
-        /// Used for posting bookings. Name is assigned twice, so it ends as
-        /// ExactOnline_XML_FileService.
+        /// Used for posting bookings.
         /// </summary>
         public ExactOnlineWebservice(OAuthConfig config)
         {
             _Config = config;
 
-            Name = SoftwareService.Accountview_Webservice;
-
             Validation.EnableBtwCode();
             Validation.EnableJournalCode();
             Validation.EnableCustomerCard();
 
-            Name = SoftwareService.ExactOnline_XML_FileService;
+            Name = SoftwareService.ExactOnline_Webservice;
             Validation.EnableDescription();
             Validation.EnableCustomerCard();
             Validation.EnableAmountBookingRule();
@@ -81,7 +78,7 @@ namespace AccountancyBookingLibrary.Services.WebService
         /// </summary>
         public ExactOnlineWebservice(OAuthConfig config, HttpRequest request)
         {
-            Name = SoftwareService.Accountview_Webservice;
+            Name = SoftwareService.ExactOnline_Webservice;
             _Config = config;
             RedirectUrl = request.GetCallBackUrl();
         }
@@ -714,7 +711,7 @@ namespace AccountancyBookingLibrary.Services.WebService
 
         private class ExacttOnlineUrls
         {
-            public string ApiUrl => "https://start.exactonline.nl";
+            public string ApiUrl => System.Configuration.ConfigurationManager.AppSettings["ExactOnlineApiUrl"] ?? "https://start.exactonline.nl";
 
             public string AuthUrl => "https://start.exactonline.nl";
         }
