@@ -859,7 +859,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             if (getAll)
             {
                 // The getAll variant leaves out the filter and asks for up to 1000 records.
-                uri = $"https://www.accountview.net/api/v3/accountviewdata?BusinessObject={requestMessage.BusinessObject}&PageSize=1000&Fields={requestMessage.SelectField}";
+                uri = $"{Urls.ApiUrl}/accountviewdata?BusinessObject={requestMessage.BusinessObject}&PageSize=1000&Fields={requestMessage.SelectField}";
             }
             HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, uri);
             httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
@@ -1242,7 +1242,7 @@ namespace AccountancyBookingLibrary.Services.WebService
 
         class AccountviewUrls
         {
-            public string ApiUrl { get => "https://www.accountview.net/api/v3"; }
+            public string ApiUrl { get => System.Configuration.ConfigurationManager.AppSettings["AccountViewApiUrl"] ?? "https://www.accountview.net/api/v3"; }
             public string AuthUrl { get => "https://www.accountview.net/ams/authorize.aspx"; }
         }
 
