@@ -42,12 +42,12 @@ namespace AccountancyBookingLibrary.Services.WebService
         private VismaSetting VismaSettingProduction
         {
             get;
-        } = new VismaSetting() { ApiUrl = "https://eaccountingapi.vismaonline.com", AuthUrl = "https://identity.vismaonline.com" };
+        } = new VismaSetting() { ApiUrl = System.Configuration.ConfigurationManager.AppSettings["VismaApiUrl"] ?? "https://eaccountingapi.vismaonline.com", AuthUrl = System.Configuration.ConfigurationManager.AppSettings["VismaAuthUrl"] ?? "https://identity.vismaonline.com" };
 
         private VismaSetting VismaSettingDemo
         {
             get;
-        } = new VismaSetting() { ApiUrl = "https://eaccountingapi-sandbox.test.vismaonline.com", AuthUrl = "https://identity-sandbox.test.vismaonline.com" };
+        } = new VismaSetting() { ApiUrl = System.Configuration.ConfigurationManager.AppSettings["VismaApiUrl"] ?? "https://eaccountingapi-sandbox.test.vismaonline.com", AuthUrl = System.Configuration.ConfigurationManager.AppSettings["VismaAuthUrl"] ?? "https://identity-sandbox.test.vismaonline.com" };
 
         public VismaAccountviewWebservice(Services.Configuration.OAuthConfig config, bool demo)
         {
