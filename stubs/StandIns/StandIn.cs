@@ -5,11 +5,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
+using System.Xml.Linq;
 using Newtonsoft.Json;
 
 namespace StandIns
@@ -110,6 +112,18 @@ namespace StandIns
         protected static Reply Json(int status, object value) => new Reply(status, "application/json", JsonConvert.SerializeObject(value));
 
         protected static Reply Xml(int status, string xml) => new Reply(status, "text/xml", xml);
+
+        /// <summary>
+        /// The operation element of a SOAP request: the first child of the envelope's Body.
+        /// </summary>
+        protected static XElement SoapOperation(Request request)
+            => XDocument.Parse(request.Body).Root.Element(XName.Get("Body", "http://schemas.xmlsoap.org/soap/envelope/")).Elements().First();
+
+        /// <summary>
+        /// A SOAP reply with the given body content.
+        /// </summary>
+        protected static Reply Soap(string body)
+            => Xml(200, "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" + body + "</soap:Body></soap:Envelope>");
 
         /// <summary>
         /// The OAuth token endpoint: a refresh token or a code gives a new access token and a new

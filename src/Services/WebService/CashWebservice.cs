@@ -26,13 +26,15 @@ namespace AccountancyBookingLibrary.Services.WebService
             Name = SoftwareService.cash_WebService;
             Config = config;
 
-            // Transport security means the endpoint must use HTTPS. The large maximum message size
-            // allows for big export responses, such as full ledger lists.
-            BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport)
+            // An https address needs transport security, a plain http one (a local stand-in) none.
+            // The large maximum message size allows for big export responses, such as full ledger
+            // lists.
+            string url = System.Configuration.ConfigurationManager.AppSettings["CashUrl"] ?? "https://www.cashweb.nl/?api/3.0";
+            BasicHttpBinding binding = new BasicHttpBinding(url.StartsWith("https") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None)
             {
                 MaxReceivedMessageSize = 20000000
             };
-            EndpointAddress endPoint = new EndpointAddress("https://www.cashweb.nl/?api/3.0");
+            EndpointAddress endPoint = new EndpointAddress(url);
             CashClient = new CASHWebPortClient(binding, endPoint);
 
             ValidJournalcode = new List<string>();

@@ -63,7 +63,7 @@ namespace AccountancyBookingLibrary.Services.WebService.CashUtility
 
             // The declaration is prepended as text because XElement.ToString never emits one; the
             // whole string is then Base64-encoded.
-            return ("<?xml version=\"1.0\">" + cash.ToString()).ToBase64();
+            return ("<?xml version=\"1.0\"?>" + cash.ToString()).ToBase64();
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace AccountancyBookingLibrary.Services.WebService.CashUtility
             XElement cash = CashSharedUtility.CreateImportDataBookingXML(booking, bookingType);
             // The declaration is added the same way as for relations so both kinds of import data
             // start alike.
-            return ("<?xml version=\"1.0\">" + cash.ToString()).ToBase64();
+            return ("<?xml version=\"1.0\"?>" + cash.ToString()).ToBase64();
         }
     }
 }
