@@ -40,10 +40,11 @@ namespace AccountancyBookingLibrary.Services.WebService
             this.Name = SoftwareService.Muis_Webservice;
             this.AdministrationKey = administratieCode;
 
-            // Transport security matches the https endpoint below; a plain http address would be
-            // rejected by this binding.
-            var binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
-            var endpointAddress = new EndpointAddress("https://cloudswitch.imuisonline.com/ws1.asmx");
+            // Transport security for an https endpoint; a plain http address (a local stand-in)
+            // gets none, as this binding would reject it.
+            string url = System.Configuration.ConfigurationManager.AppSettings["MuisUrl"] ?? "https://cloudswitch.imuisonline.com/ws1.asmx";
+            var binding = new BasicHttpBinding(url.StartsWith("https") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
+            var endpointAddress = new EndpointAddress(url);
             this.MuisClient = new ws1SoapClient(binding, endpointAddress);
 
             // These switches tell the shared validation which booking fields this service
