@@ -43,10 +43,11 @@ namespace AccountancyBookingLibrary.Services.WebService {
         {
             Name = SoftwareService.Reeleezee_webservice;
             Config = config;
-            // The endpoint uses transport security over HTTPS. The client is created once and
-            // shared by every import this service makes.
-            BasicHttpsBinding binding = new BasicHttpsBinding(BasicHttpsSecurityMode.Transport);
-            EndpointAddress endpoint = new EndpointAddress("https://portal.reeleezee.nl/ezVersionService/externalServices/TaxonomyService/TaxonomyWebService.asmx");
+            // An https endpoint uses transport security, a plain http one (a local stand-in) none.
+            // The client is created once and shared by every import this service makes.
+            string url = System.Configuration.ConfigurationManager.AppSettings["ReeleezeeUrl"] ?? "https://portal.reeleezee.nl/ezVersionService/externalServices/TaxonomyService/TaxonomyWebService.asmx";
+            System.ServiceModel.Channels.Binding binding = url.StartsWith("https") ? new BasicHttpsBinding(BasicHttpsSecurityMode.Transport) : (System.ServiceModel.Channels.Binding)new BasicHttpBinding(BasicHttpSecurityMode.None);
+            EndpointAddress endpoint = new EndpointAddress(url);
             ReeleezeeSoapClient = new TaxonomyWebServiceSoapClient(binding, endpoint);
 
             // Turns on BTW code validation, because sales lines send rule.Btw.Code as their
