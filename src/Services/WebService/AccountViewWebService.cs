@@ -90,7 +90,7 @@ namespace AccountancyBookingLibrary.Services.WebService
 
 
         private readonly Dictionary<string, AccountViewJournal> CheckedJournalCodes = new Dictionary<string, AccountViewJournal>();
-        private readonly Dictionary<string, AccountViewLedger> CheckedLedgerCodes = new Dictionary<string, AccountViewLedger>();
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, AccountViewLedger> CheckedLedgerCodes = new System.Collections.Concurrent.ConcurrentDictionary<string, AccountViewLedger>();
         private readonly Dictionary<string, bool> CheckedVatCodes = new Dictionary<string, bool>();
         private readonly List<string> CheckedCustomers = new List<string>();
 
@@ -424,8 +424,8 @@ namespace AccountancyBookingLibrary.Services.WebService
             // check journal code
 
             var journalCode = CheckJournalCode(booking.JournalCode);
-            // The four checks start before the await, so their web requests overlap. They share
-            // the instance caches, and those caches are plain Dictionaries.
+            // The four checks start before the await, so their web requests overlap. The two ledger
+            // checks share the ledger cache, which is therefore a ConcurrentDictionary.
             var ledgerbookingrules = CheckLedgerBookingrules(booking.BookingRules);
             var vatcodebookingrules = CheckVatCodeBookingrules(booking.BookingRules);
             var ledgerCustomercard = CheckLedger(booking.CustomerCard, true);
@@ -739,7 +739,7 @@ namespace AccountancyBookingLibrary.Services.WebService
                     // Only found ledgers are cached. A ledger that is missing or fails to load is
                     // queried again on every check, and the booking-line code expects each used
                     // ledger to be present here.
-                    CheckedLedgerCodes.Add(ledger, accountViewLedger);
+                    CheckedLedgerCodes.TryAdd(ledger, accountViewLedger);
                 }
             }
             else

@@ -33,7 +33,7 @@ namespace AccountancyBookingLibrary.Services.WebService
         /// built.
         /// </summary>
         private readonly Dictionary<string, Guid> CheckedJournalCodes = new Dictionary<string, Guid>();
-        private readonly Dictionary<string, Guid> CheckedLedgerCodes = new Dictionary<string, Guid>();
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Guid> CheckedLedgerCodes = new System.Collections.Concurrent.ConcurrentDictionary<string, Guid>();
         private readonly Dictionary<string, Guid> CheckedVatCodes = new Dictionary<string, Guid>();
         private readonly Dictionary<string, Guid> CheckedContacts = new Dictionary<string, Guid>();
 
@@ -349,7 +349,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             {
                 // Only successful lookups are cached, so failed ledgers are queried again on the
                 // next booking.
-                this.CheckedLedgerCodes.Add(ledger, request.Result);
+                this.CheckedLedgerCodes.TryAdd(ledger, request.Result);
             }
             else
             {
@@ -480,7 +480,8 @@ namespace AccountancyBookingLibrary.Services.WebService
             result.Valid = true;
 
             // All five lookups start at once and are awaited together. Results are read only after
-            // WhenAll, so .Result does not block.
+            // WhenAll, so .Result does not block. The two ledger checks share the ledger cache,
+            // which is therefore a ConcurrentDictionary.
             var journalCode = CheckJournalCode(booking.JournalCode);
             var ledgerbookingrules = CheckLedgerBookingrules(booking.BookingRules);
             var vatcodebookingrules = CheckVatCodeBookingrules(booking.BookingRules);
