@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web;
 using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
 using AccountancyBookingLibrary.Services.Configuration;
@@ -112,15 +111,9 @@ namespace AccountancyBookingLibrary.Tests
         [Fact]
         public async Task Sign_in_builds_the_authorisation_url_and_exchanges_a_code()
         {
-            var request = new HttpRequest("", "https://boekhouding.example.nl/instellingen/koppel.aspx", "");
-            IOAuthService oauth = OAuthCallbackServiceFactory.CreateAccountviewWebService(config, request);
+            IOAuthService oauth = OAuthCallbackServiceFactory.CreateAccountviewWebService(config, Sample.Request());
 
-            string url = oauth.GetAuthorisationUrl();
-            Assert.Contains("client_id=calvador-id", url);
-            Assert.Contains("redirect_uri=https://boekhouding.example.nl/callback.aspx", url);
-            CalvadorResult<string> exchanged = await oauth.GetRefreshToken("code-123");
-            Assert.True(exchanged.Valid);
-            Assert.Equal(accountView.RefreshTokens.Single(), exchanged.Result);
+            await Sample.AssertSignIn(oauth, () => accountView.RefreshTokens.Single());
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Web;
 using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
 using Xunit;
@@ -55,6 +56,26 @@ namespace AccountancyBookingLibrary.Tests
                 new BookingRule { Ledger = "8100", PriceExclusive = 50m, Amount = 1, Weight = 2.5m, ProjectCode = "P2", Btw = new Btw { Card = "L", Code = "1", Price = 4.50m } },
             }
         };
+
+        /// <summary>
+        /// The request of a page in a web application at https://boekhouding.example.nl, whose
+        /// sign-in callback is https://boekhouding.example.nl/callback.aspx.
+        /// </summary>
+        public static HttpRequest Request() => new HttpRequest("", "https://boekhouding.example.nl/instellingen/koppel.aspx", "");
+
+        /// <summary>
+        /// The authorisation URL names client calvador-id and the callback, and a code is exchanged
+        /// for the refresh token that the sign-in server issued.
+        /// </summary>
+        public static async Task AssertSignIn(IOAuthService oauth, Func<string> issuedRefreshToken)
+        {
+            string url = oauth.GetAuthorisationUrl();
+            Assert.Contains("client_id=calvador-id", url);
+            Assert.Contains("redirect_uri=https://boekhouding.example.nl/callback.aspx", url);
+            CalvadorResult<string> exchanged = await oauth.GetRefreshToken("code-123");
+            Assert.True(exchanged.Valid);
+            Assert.Equal(issuedRefreshToken(), exchanged.Result);
+        }
 
         /// <summary>
         /// Books two bookings (2024001 for 1001, 2024002 for 1002) with validation and asserts

@@ -103,8 +103,7 @@ namespace AccountancyBookingLibrary.Tests
         [Fact]
         public async Task Sign_in_builds_the_callback_url_and_exchanges_a_code()
         {
-            var request = new HttpRequest("", "https://boekhouding.example.nl/instellingen/koppel.aspx", "");
-            IOAuthService oauth = OAuthCallbackServiceFactory.CreateTwinfieldWebService(Config(), request);
+            IOAuthService oauth = OAuthCallbackServiceFactory.CreateTwinfieldWebService(Config(), Sample.Request());
 
             Assert.Contains(HttpUtility.UrlEncode("https://boekhouding.example.nl/callback.aspx"), oauth.GetAuthorisationUrl());
             CalvadorResult<string> exchanged = await oauth.GetRefreshToken("code-123");

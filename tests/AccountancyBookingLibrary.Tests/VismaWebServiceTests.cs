@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web;
 using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
 using AccountancyBookingLibrary.Services.Configuration;
@@ -107,15 +106,9 @@ namespace AccountancyBookingLibrary.Tests
         [Fact]
         public async Task Sign_in_builds_the_authorisation_url_exchanges_a_code_and_revokes()
         {
-            var request = new HttpRequest("", "https://boekhouding.example.nl/instellingen/koppel.aspx", "");
-            IOAuthService oauth = OAuthCallbackServiceFactory.CreateVismaAccountviewWebService(config, false, request);
+            IOAuthService oauth = OAuthCallbackServiceFactory.CreateVismaAccountviewWebService(config, false, Sample.Request());
 
-            string url = oauth.GetAuthorisationUrl();
-            Assert.Contains("client_id=calvador-id", url);
-            Assert.Contains("redirect_uri=https://boekhouding.example.nl/callback.aspx", url);
-            CalvadorResult<string> exchanged = await oauth.GetRefreshToken("code-123");
-            Assert.True(exchanged.Valid);
-            Assert.Equal(visma.RefreshTokens.Single(), exchanged.Result);
+            await Sample.AssertSignIn(oauth, () => visma.RefreshTokens.Single());
             Assert.True((await oauth.RevokeToken()).Valid);
         }
     }
