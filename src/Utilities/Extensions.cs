@@ -104,9 +104,10 @@ namespace AccountancyBookingLibrary.Utilities
             // ClosedXML writes its own xlsx format first, and Spire.XLS then reloads that and
             // re-saves it in the requested format.
             var memStream = new MemoryStream();
-            // After this save the stream position may be at the end, and LoadFromStream reads from
-            // the current position.
+            // After this save the stream position is at the end, and LoadFromStream reads from
+            // the current position, so the stream is rewound first.
             wb.SaveAs(memStream);
+            memStream.Position = 0;
 
             var workbook = new Workbook();
             workbook.LoadFromStream(memStream);
@@ -166,7 +167,7 @@ namespace AccountancyBookingLibrary.Utilities
             // ApplicationPath is "/" for an application at the site root. Only a longer path is
             // kept, so the URL gets no double slash.
             string appPath = (request.ApplicationPath?.Length > 1 ? request.ApplicationPath : string.Empty);
-            string appUrl = request.Url.AbsoluteUri.Replace(request.Url.PathAndQuery, "");
+            string appUrl = request.Url.GetLeftPart(UriPartial.Authority);
             return appUrl + appPath + "/callback.aspx";            
         }
     }

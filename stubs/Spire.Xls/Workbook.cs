@@ -22,12 +22,13 @@ namespace Spire.Xls
         private XLWorkbook workbook = new XLWorkbook();
 
         /// <summary>
-        /// Loads an xlsx workbook, reading the stream from its start.
+        /// Loads an xlsx workbook, reading the stream from its current position.
         /// </summary>
         public void LoadFromStream(Stream stream)
         {
-            stream.Position = 0;
-            workbook = new XLWorkbook(stream);
+            var rest = new MemoryStream();
+            stream.CopyTo(rest);
+            workbook = new XLWorkbook(rest);
         }
 
         /// <summary>

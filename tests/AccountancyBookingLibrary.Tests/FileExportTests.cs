@@ -182,6 +182,17 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal("8000", (string)lines[1].Element("GLAccount").Attribute("code"));
             Assert.Equal("-100", (string)lines[1].Element("Amount").Element("Value"));
             Assert.Equal("2", (string)lines[1].Element("Amount").Element("VAT").Attribute("code"));
+            Assert.Empty(Xml(file).Descendants("Costcenter"));
+
+            IBookingService byProject = BookingServiceFactory.CreateExactOnlineXMLDefaultFileservice(true);
+            ((IHasPeriod)byProject).SetPeriod(3);
+            byProject.SetBookingType(BookingType.Sales);
+            Booking booking = Sample.Booking();
+            booking.BookingRules[0].ProjectDescription = "Project een";
+            Assert.True((await byProject.DoBooking(booking)).Valid);
+            XElement costcenter = Xml(((IFileService)byProject).CreateFile()).Descendants("Costcenter").First();
+            Assert.Equal("P1", (string)costcenter.Attribute("code"));
+            Assert.Equal("Project een", (string)costcenter.Element("Description"));
 
             IBookingService purchaseService = BookingServiceFactory.CreateExactOnlineXMLDefaultFileservice(new ExactOnlineFileServiceConfig());
             ((IHasPeriod)purchaseService).SetPeriod(3);

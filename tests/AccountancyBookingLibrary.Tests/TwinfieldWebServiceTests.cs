@@ -106,6 +106,8 @@ namespace AccountancyBookingLibrary.Tests
             IOAuthService oauth = OAuthCallbackServiceFactory.CreateTwinfieldWebService(Config(), Sample.Request());
 
             Assert.Contains(HttpUtility.UrlEncode("https://boekhouding.example.nl/callback.aspx"), oauth.GetAuthorisationUrl());
+            IOAuthService atRoot = OAuthCallbackServiceFactory.CreateTwinfieldWebService(Config(), new HttpRequest("", "https://boekhouding.example.nl:8443/", ""));
+            Assert.Contains(HttpUtility.UrlEncode("https://boekhouding.example.nl:8443/callback.aspx"), atRoot.GetAuthorisationUrl());
             CalvadorResult<string> exchanged = await oauth.GetRefreshToken("code-123");
             Assert.True(exchanged.Valid);
             Assert.False(string.IsNullOrEmpty(exchanged.Result));

@@ -316,7 +316,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
             gltransactionline.Add(CreateGLAccount(bookingRule.Ledger));
             gltransactionline.Add(Description);
 
-            if (!string.IsNullOrEmpty(bookingRule.ProjectCode))
+            if (_Config.ExportByProjectRace && !string.IsNullOrEmpty(bookingRule.ProjectCode))
             {
                 var costAccount = new XElement("Costcenter", new XAttribute("code", bookingRule.ProjectCode));
                 costAccount.Add(new XElement("Description", bookingRule.ProjectDescription));
