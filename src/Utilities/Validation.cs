@@ -479,10 +479,9 @@ namespace AccountancyBookingLibrary.Utilities
             }
 
             string IBAValidatorText = ibanToValidate.Trim().ToUpper();            
-            // The pattern is not anchored, so it also matches when a valid-looking run sits inside
-            // longer text. No checksum is calculated, so only the shape is checked. IgnoreCase
-            // overlaps with the ToUpper above.
-            var match = Regex.Match(IBAValidatorText, @"[a-zA-Z]{2}[0-9]{2}[a-zA-Z0-9]{4}[0-9]{7}([a-zA-Z0-9]?){0,16}", RegexOptions.IgnoreCase);
+            // The pattern is anchored, so the whole value must have the shape. No checksum is
+            // calculated, so only the shape is checked. IgnoreCase overlaps with the ToUpper above.
+            var match = Regex.Match(IBAValidatorText, @"^[a-zA-Z]{2}[0-9]{2}[a-zA-Z0-9]{4}[0-9]{7}([a-zA-Z0-9]?){0,16}$", RegexOptions.IgnoreCase);
             // The second condition is always true at this point, because empty input has already
             // returned.
             if (!match.Success && !string.IsNullOrEmpty(ibanToValidate))

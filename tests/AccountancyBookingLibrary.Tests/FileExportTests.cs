@@ -55,6 +55,15 @@ namespace AccountancyBookingLibrary.Tests
             XElement[] purchaseRecords = Xml(purchase).Elements("CASH").First().Elements("R301").ToArray();
             Assert.Equal("-175,50", (string)purchaseRecords[0].Element("F307"));
             Assert.Equal("100,00", (string)purchaseRecords[1].Element("F307"));
+
+            // Two rules on one VAT card, booked twice: the VAT totals stay the same.
+            Booking sameCard = Sample.Booking();
+            sameCard.BookingRules[1].Btw.Card = "H";
+            IBookingService twice = BookingServiceFactory.CreateCashFileService();
+            twice.SetBookingType(BookingType.Sales);
+            await twice.DoBooking(sameCard);
+            await twice.DoBooking(sameCard);
+            Assert.Equal(new[] { "-150,00", "-150,00" }, Xml(((IFileService)twice).CreateFile()).Elements("CASH").Select(c => (string)c.Elements("R301").Last().Element("F305")));
         }
 
         [Fact]
@@ -74,6 +83,13 @@ namespace AccountancyBookingLibrary.Tests
             FileResult purchase = await Sample.BookTwo(BookingServiceFactory.CreateAccountviewFileService(), BookingType.Purchase);
             AssertFile(purchase, "FMUTAINK", "csv");
             Assert.StartsWith("0,\"I\",\"1300\",\"\",\"\",\"2024001\",\"Factuur 2024001\",\"070324\",\"\",\"\",\"1001\",", Lines(purchase)[0]);
+
+            Booking noVat = Sample.Booking();
+            noVat.BookingRules[1].Btw = null;
+            IBookingService plain = BookingServiceFactory.CreateTsAgroFileService();
+            plain.SetBookingType(BookingType.Sales);
+            Assert.True((await plain.DoBooking(noVat)).Valid);
+            Assert.Contains(",\"\",0,", Lines(((IFileService)plain).CreateFile())[2]);
         }
 
         [Fact]
@@ -108,6 +124,13 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal(new[] { "fldDagboek", "fldBoekingcode", "fldDatum", "fldGrootboeknummer", "fldDebet", "fldCredit" }, rows[0].Take(6));
             Assert.Equal(new[] { "1300", "2024001", "2024-03-07", "1300", "0", "175,50", "2024001", "Factuur 2024001", "1001", "2024001" }, rows[1]);
             Assert.Equal(new[] { "1300", "2024001", "2024-03-07", "8100", "50", "0" }, rows[4].Take(6));
+
+            Booking noDescription = Sample.Booking();
+            noDescription.Description = "";
+            IBookingService excel = BookingServiceFactory.CreateSnelstartExcelFileservice();
+            excel.SetBookingType(BookingType.Purchase);
+            await excel.DoBooking(noDescription);
+            Assert.Equal(new[] { "1300", "2024001", "2024-03-07", "1300", "0", "175,50", "2024001", "", "1001", "2024001" }, Sheet(((IFileService)excel).CreateFile())[1]);
         }
 
         [Fact]
@@ -194,6 +217,10 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal("P1", (string)costcenter.Attribute("code"));
             Assert.Equal("Project een", (string)costcenter.Element("Description"));
 
+            Booking noVat = Sample.Booking();
+            noVat.BookingRules[1].Btw = null;
+            Assert.True((await byProject.DoBooking(noVat)).Valid);
+
             IBookingService purchaseService = BookingServiceFactory.CreateExactOnlineXMLDefaultFileservice(new ExactOnlineFileServiceConfig());
             ((IHasPeriod)purchaseService).SetPeriod(3);
             FileResult purchase = await Sample.BookTwo(purchaseService, BookingType.Purchase);
@@ -216,6 +243,11 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal("175.50", (string)lines[0].Element("Amount").Element("Value"));
             Assert.Equal("-50", (string)lines[2].Element("Amount").Element("Value"));
             Assert.Equal(new[] { "-21", "-4.50" }, lines.Where(l => (string)l.Attribute("line") == "9999").Select(l => (string)l.Element("Amount").Element("Value")));
+            Assert.Equal(new[] { "H", "L" }, lines.Where(l => (string)l.Attribute("line") == "9999").Select(l => (string)l.Element("GLAccount").Attribute("code")));
+
+            Booking noVat = Sample.Booking();
+            noVat.BookingRules[1].Btw = null;
+            Assert.True((await service.DoBooking(noVat)).Valid);
         }
 
         [Fact]
@@ -241,6 +273,15 @@ namespace AccountancyBookingLibrary.Tests
             FileResult purchase = await Sample.BookTwo(purchaseService, BookingType.Purchase);
             AssertFile(purchase, "ExactGlobeIk", "xml");
             Assert.Equal("I", (string)Xml(purchase).Descendants("Journal").First().Attribute("type"));
+
+            IBookingService noPeriod = BookingServiceFactory.CreateExactGlobeFileservice(false);
+            noPeriod.SetBookingType(BookingType.Sales);
+            Booking half = Sample.Booking();
+            half.BookingRules[0].Amount = 2.5m;
+            Assert.True((await noPeriod.DoBooking(half)).Valid);
+            XElement halfLine = Xml(((IFileService)noPeriod).CreateFile()).Descendants("FinEntryLine").First();
+            Assert.Null(halfLine.Element("FinPeriod").Attribute("number"));
+            Assert.Equal("2.5", (string)halfLine.Element("Quantity"));
         }
 
         [Fact]
@@ -282,6 +323,14 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal(new[] { "1001", "DEB", "175.50", "3" }, new[] { "JR_REKENINGNUMMER", "JR_BOEKZIJDE", "JR_VALUTABEDRAG", "JR_AANTAL" }.Select(e => (string)rules[0].Element(e)));
             Assert.Equal(new[] { "8100", "CRED", "50", "1" }, new[] { "JR_REKENINGNUMMER", "JR_BOEKZIJDE", "JR_VALUTABEDRAG", "JR_AANTAL" }.Select(e => (string)rules[2].Element(e)));
             Assert.Equal("4.50", (string)rules[2].Element("HULPREKENING").Element("HULP_VALUTABEDRAG"));
+
+            IBookingService halves = BookingServiceFactory.CreateKingBusinessFileservice();
+            ((IHasBookDate)halves).SetBookDate(new DateTime(2024, 4, 1));
+            halves.SetBookingType(BookingType.Sales);
+            Booking half = Sample.Booking();
+            half.Amount = 2.5m;
+            await halves.DoBooking(half);
+            Assert.Equal("2.5", (string)Xml(((IFileService)halves).CreateFile()).Descendants("JR_AANTAL").First());
         }
 
         private static AbabFileServiceConfig AbabConfig() => new AbabFileServiceConfig
@@ -317,6 +366,13 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal(new[] { "3", "2024-03-08", "1001", "2024001", "175.50" }, new[] { "period", "trn_date", "sub_nr", "inv_nr", "tgt_bal" }.Select(e => (string)page.Element(e)));
             XElement line = page.Elements("DJ_LINE").First();
             Assert.Equal(new[] { "8000", "2", "100", "21" }, new[] { "acct_nr", "vat_code", "amount", "vat_amt" }.Select(e => (string)line.Element(e)));
+
+            IBookingService halves = BookingServiceFactory.CreateAbabFileservice(AbabConfig());
+            halves.SetBookingType(BookingType.Sales);
+            Booking half = Sample.Booking();
+            half.BookingRules[0].Amount = 2.5m;
+            await halves.DoBooking(half);
+            Assert.Equal("2.5", (string)Xml(((IFileService)halves).CreateFile()).Descendants("trn_qty").First());
 
             AbabFileServiceConfig incomplete = AbabConfig();
             incomplete.ObjectCodeDebitor = "";
@@ -356,8 +412,8 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal(SoftwareService.Yob_XML_FileService, service.GetName());
             XElement[] transacts = Xml(file).Descendants("transact").ToArray();
             Assert.Equal(4, transacts.Length);
-            Assert.Equal(new[] { "1300", "3", "1001", "2024-03-08", "2024001", "8100", "L", "4.50" },
-                new[] { "dj_code", "period", "sub_nr", "inv_date", "inv_nr", "acct_nr", "vat_code", "vat_amt" }.Select(e => (string)transacts[1].Element(e)));
+            Assert.Equal(new[] { "1300", "3", "1001", "2024-03-08", "2024001", "8100", "50", "L", "4.50" },
+                new[] { "dj_code", "period", "sub_nr", "inv_date", "inv_nr", "acct_nr", "amount", "vat_code", "vat_amt" }.Select(e => (string)transacts[1].Element(e)));
         }
 
         [Fact]
@@ -407,6 +463,10 @@ namespace AccountancyBookingLibrary.Tests
             XElement header = invoices[1].Element("Header");
             Assert.Equal(new[] { "2024-03-07", "2024001", "50", "L" }, new[] { "DocumentDate", "ReferenceNumber", "Price", "VatCode" }.Select(e => (string)header.Element(e)));
             Assert.Equal(new[] { "1001", "Bakkerij 1001" }, new[] { "ID", "FullName" }.Select(e => (string)invoices[1].Element("Customer").Element(e)));
+
+            Booking noVat = Sample.Booking();
+            noVat.BookingRules[1].Btw = null;
+            Assert.True((await service.DoBooking(noVat)).Valid);
         }
 
         [Fact]

@@ -42,6 +42,17 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Contains(firstRelation.Replace("1001", "1002"), text);
         }
 
+        [Fact]
+        public async Task Twinfield_relation_file_quotes_a_name_with_a_comma()
+        {
+            Relation relation = Sample.Relation("1001");
+            relation.Name = "Bakkerij Jansen, Ede";
+            IRelationService service = RelationServiceFactory.CreateRelationFileService(SoftwareService.Twinfield_Excel_FileService);
+            ((IBookingService)service).SetBookingType(BookingType.Sales);
+            FileResult debtors = await service.CreateRelationFile(new List<Relation> { relation });
+            Assert.StartsWith("1001,\"Bakkerij Jansen, Ede\",,TRUE,invoice,,Dorpsstraat 12,", Encoding.UTF8.GetString(debtors.Bytes));
+        }
+
         [Theory]
         [InlineData(SoftwareService.none)]
         [InlineData(SoftwareService.ExactOnline_XML_FileService)]

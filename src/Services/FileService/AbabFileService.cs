@@ -294,8 +294,8 @@ namespace AccountancyBookingLibrary.Services.FileService
             returnValue.Add(new XElement("amount", bookingRule.PriceExclusive.Value));
             returnValue.Add(new XElement("vat_amt", bookingRule.Btw.Price.Value));
             // "0.##" keeps at most two decimals and drops trailing zeros: 3 gives "3", 2.5 gives
-            // "2.5", 1.234 gives "1.23". The decimal separator follows the current culture.
-            returnValue.Add(new XElement("trn_qty", string.Format("{0:0.##}", bookingRule.Amount.Value)));
+            // "2.5", 1.234 gives "1.23". The decimal separator is a point, as in the other numbers.
+            returnValue.Add(new XElement("trn_qty", string.Format(CultureInfo.InvariantCulture, "{0:0.##}", bookingRule.Amount.Value)));
 
             // trn_wgt is written only when a weight is present.
             if (bookingRule.Weight.HasValue)

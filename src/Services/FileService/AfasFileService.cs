@@ -36,12 +36,12 @@ namespace AccountancyBookingLibrary.Services.FileService
         #endregion
         #region private_methods
         /// <summary>
-        /// Quotes the value and appends the field separator. A null value gives an empty quoted
-        /// field.
+        /// Quotes the value, doubling any quote in it, and appends the field separator. A null
+        /// value gives an empty quoted field.
         /// </summary>
         private string CreateFormattedValue(object value)
         {
-            return string.Format("\"{0}\";", value);
+            return string.Format("\"{0}\";", value?.ToString().Replace("\"", "\"\""));
         }
         private string FileFormatPurchase(Booking booking)
         {
@@ -221,10 +221,11 @@ namespace AccountancyBookingLibrary.Services.FileService
                 foreach (Relation relation in relations)
                 {
                     // The street and house number are joined into one address field with a space.
-                    file = "\"" + relation.Code + "\";\"" + relation.Name + "\";\"" + relation.Street + " " + relation.HouseNumber + "\";";
-                    file += "\"" + relation.ZipCode + "\";\"" + relation.City + "\";\"" + relation.SearchCode + "\";";
-                    // The IBAN is written under the "Banknummer" column.
-                    file += "\"" + relation.Telephone + "\";\"" + relation.Fax + "\";\"" + relation.Iban + "\";\"" + relation.VatNumber + "\";\"" + relation.Country + "\"\r\n";
+                    file = CreateFormattedValue(relation.Code) + CreateFormattedValue(relation.Name) + CreateFormattedValue(relation.Street + " " + relation.HouseNumber);
+                    file += CreateFormattedValue(relation.ZipCode) + CreateFormattedValue(relation.City) + CreateFormattedValue(relation.SearchCode);
+                    // The IBAN is written under the "Banknummer" column. Each row ends in a
+                    // separator, as the header does.
+                    file += CreateFormattedValue(relation.Telephone) + CreateFormattedValue(relation.Fax) + CreateFormattedValue(relation.Iban) + CreateFormattedValue(relation.VatNumber) + CreateFormattedValue(relation.Country) + "\r\n";
                     files.Add(file);
                 }
                 returnValue.Bytes = Encoding.UTF8.GetBytes(string.Concat(files));

@@ -2,6 +2,7 @@ using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -122,7 +123,7 @@ namespace AccountancyBookingLibrary.Services.FileService
         private static XElement CreateFinPeriod(int? period)
         {
             return new XElement("FinPeriod",
-                new XAttribute("number", period));
+                period.HasValue ? new XAttribute("number", period) : null);
         }
 
         private static XElement CreateFinReferences(string invoiceNumber)
@@ -146,8 +147,9 @@ namespace AccountancyBookingLibrary.Services.FileService
 
         private static XElement CreateQuantity(decimal amount)
         {
-            // At most two decimals, with trailing zeros dropped, e.g. 2.50 becomes "2.5".
-            return new XElement("Quantity", amount.ToString("0.##"));
+            // At most two decimals, with trailing zeros dropped and a decimal point, e.g. 2.50
+            // becomes "2.5".
+            return new XElement("Quantity", amount.ToString("0.##", CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -256,8 +258,8 @@ namespace AccountancyBookingLibrary.Services.FileService
             // invoice date, not from the period.
             this.Date = CreateDate(booking.InvoiceDate.Value);
             this.FinYear = CreateFinYear(booking.InvoiceDate.Value);
-            // Period comes from SetPeriod and is shared by all bookings; when null LINQ to XML
-            // omits the number attribute.
+            // Period comes from SetPeriod and is shared by all bookings; when null the number
+            // attribute is left out.
             this.FinPeriod = CreateFinPeriod(Period);
             if (BookingType == BookingType.Purchase)
             {

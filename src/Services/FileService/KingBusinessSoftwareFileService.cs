@@ -2,6 +2,7 @@ using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -175,9 +176,10 @@ namespace AccountancyBookingLibrary.Services.FileService
 
         private static XElement CreateJR_AANTAL(decimal amount)
         {
-            // Same format as the rule quantity: at most two decimals, trailing zeros dropped.
+            // Same format as the rule quantity: at most two decimals, trailing zeros dropped, with a
+            // decimal point.
             return new XElement("JR_AANTAL",
-                string.Format("{0:0.##}", amount));
+                string.Format(CultureInfo.InvariantCulture, "{0:0.##}", amount));
         }
 
         private XElement CreateHULPREKENING(Btw btw)

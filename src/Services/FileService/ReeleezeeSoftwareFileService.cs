@@ -139,7 +139,7 @@ namespace AccountancyBookingLibrary.Services.FileService
             // Price is taken exclusive of VAT even though PriceIncudeVat is written as 1.
             header.Add(new XElement("Price", bookingRule.PriceExclusive));
             header.Add(new XElement("PriceIncudeVat", 1));
-            header.Add(new XElement("VatCode", bookingRule.Btw.Card));
+            header.Add(new XElement("VatCode", bookingRule.Btw?.Card));
 
             return header;
         }

@@ -191,11 +191,10 @@ namespace AccountancyBookingLibrary.Services.FileService
                 }
 
                 fileResult.FileExtension = "csv";
-                // Inserting the header mutates Bookings, so calling CreateCSV twice adds a second
-                // header line.
-                this.Bookings.Insert(0, Header + "\r\n");
+                // The header is put before the bookings without being stored, so calling CreateCSV
+                // twice gives the same file.
                 // Encoding.UTF8.GetBytes writes no byte order mark.
-                fileResult.Bytes = Encoding.UTF8.GetBytes(string.Concat(this.Bookings));
+                fileResult.Bytes = Encoding.UTF8.GetBytes(Header + "\r\n" + string.Concat(this.Bookings));
             }
             catch (Exception)
             {
@@ -245,9 +244,8 @@ namespace AccountancyBookingLibrary.Services.FileService
                 var content = new List<string[]>();
                 foreach (var row in rows)
                 {
-                    // RemoveEmptyEntries drops empty fields, so an empty description or relation
-                    // code shifts the later values one column left.
-                    content.Add(row.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+                    // Empty fields keep their column; only the closing separator is dropped.
+                    content.Add(row.TrimEnd(';').Split(new char[] { ';' }));
                 }
 
                 var workbook = new XLWorkbook();

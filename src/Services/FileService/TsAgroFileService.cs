@@ -40,8 +40,8 @@ namespace AccountancyBookingLibrary.Services.FileService
 
             if (bookingService)
             {
-                // Rule lines write bookingrule.Amount, Btw.Price and CustomerCard unguarded, so
-                // these validations must run before booking.
+                // Rule lines write bookingrule.Amount and CustomerCard unguarded, so these
+                // validations must run before booking. A rule without VAT is written with 0 VAT.
                 this.Validation.EnableCustomerCard();
                 this.Validation.EnableAmountBookingRule();
                 this.Validation.EnableBookNumber();
@@ -81,7 +81,7 @@ namespace AccountancyBookingLibrary.Services.FileService
                     string.Format("\"I\",\"{0}\",\"{1}\",", booking.CustomerCard, this.Period)
                     + this.quotes + ",\"" + booking.BookNumber + "\",\"" + booking.Description + "\"," + string.Format("\"{0:ddMMyy}\",\"{1}\",{2},", booking.InvoiceDate.Value, bookingrule.Ledger, this.quotes)
                     + this.quotes + "," + this.quotes + "," + bookingrule.PriceExclusive.Value.ToString().Replace(",", ".") + "," + this.quotes + "," + this.quotes + ",0,"
-                    + this.quotes + ",0," + this.quotes + "," + this.quotes + ",\"" + bookingrule.Btw.Card + "\"," + bookingrule.Btw.Price.Value.ToString().Replace(",", ".") + "," + this.quotes +
+                    + this.quotes + ",0," + this.quotes + "," + this.quotes + ",\"" + bookingrule.Btw?.Card + "\"," + (bookingrule.Btw?.Price ?? 0).ToString().Replace(",", ".") + "," + this.quotes +
                     "," + this.quotes + "," + this.quotes + ",0," + this.quotes + "," + this.quotes + "," + bookingrule.Amount.Value.ToString().Replace(",", ".") + "," + this.quotes + "," + this.quotes +
                     "," + this.quotes + "," + this.quotes + ",0,0,0,0," + this.quotes + "," + this.quotes + "," + this.quotes + "," + this.quotes + "\r\n");
                 ii++;
@@ -118,7 +118,7 @@ namespace AccountancyBookingLibrary.Services.FileService
                     string.Format("\"V\",\"{0}\",\"{1}\",", booking.CustomerCard, this.Period)
                     + this.quotes + ",\"" + booking.BookNumber + "\",\"" + booking.Description + "\"," + string.Format("\"{0:ddMMyy}\",\"{1}\",{2},", booking.InvoiceDate.Value, bookingrule.Ledger, this.quotes)
                     + this.quotes + "," + this.quotes + "," + bookingrule.PriceExclusive.Value.ToString().Replace(",", ".") + "," + this.quotes + "," + this.quotes + ",0,"
-                    + this.quotes + ",0," + this.quotes + "," + this.quotes + ",\"" + bookingrule.Btw.Card + "\"," + bookingrule.Btw.Price.Value.ToString().Replace(",", ".") + "," + this.quotes +
+                    + this.quotes + ",0," + this.quotes + "," + this.quotes + ",\"" + bookingrule.Btw?.Card + "\"," + (bookingrule.Btw?.Price ?? 0).ToString().Replace(",", ".") + "," + this.quotes +
                     "," + this.quotes + "," + this.quotes + ",0," + this.quotes + "," + this.quotes + "," + bookingrule.Amount.Value.ToString().Replace(",", ".") + "," + this.quotes + "," + this.quotes +
                     "," + this.quotes + "," + this.quotes + ",0,0,0,0," + this.quotes + "," + this.quotes + "," + this.quotes + "," + this.quotes + "\r\n");
                 ii++;

@@ -174,6 +174,15 @@ namespace AccountancyBookingLibrary.Services.FileService
 			PeriodYear = year;
 		}
 
+		/// <summary>
+		/// A value holding a comma or a quote is put in quotes, with its own quotes doubled;
+		/// any other value is written as it is.
+		/// </summary>
+		private static string CsvField(string value)
+		{
+			return value != null && (value.Contains(",") || value.Contains("\"")) ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
+		}
+
 		public Task<FileResult> CreateRelationFile(List<Relation> relations)
 		{
 			var csvResult = new FileResult();
@@ -208,19 +217,18 @@ namespace AccountancyBookingLibrary.Services.FileService
 
 				foreach (var relation in relations)
 				{
-					// Values are joined without quoting, so a comma inside a name or address
-					// shifts the later columns.
-					header1 = "" + relation.Code + ","
-								 + relation.Name + ","
+					// A value holding a comma or a quote is quoted, so it stays in its own column.
+					header1 = "" + CsvField(relation.Code) + ","
+								 + CsvField(relation.Name) + ","
 								 + soortCrediteur1 + "TRUE,invoice,,"
-								 + relation.Street + " " + relation.HouseNumber + ","
+								 + CsvField(relation.Street + " " + relation.HouseNumber) + ","
 								 + ",";
-					header1 += relation.ZipCode + ","
-								  + relation.City + ","
-								  + relation.Country + ",";
-					header1 += relation.Telephone + ","
-								  + relation.Fax + ","
-								  + relation.VatNumber;
+					header1 += CsvField(relation.ZipCode) + ","
+								  + CsvField(relation.City) + ","
+								  + CsvField(relation.Country) + ",";
+					header1 += CsvField(relation.Telephone) + ","
+								  + CsvField(relation.Fax) + ","
+								  + CsvField(relation.VatNumber);
 					header1 += eLeveranciers1 + "\r\n";
 
 					customers.Add(header1);

@@ -79,11 +79,9 @@ namespace AccountancyBookingLibrary.Services.FileService
 
 				sb.Append("\r\n");
 
-				// Inserts the header at the front of the stored list, so each further call to
-				// CreateFile adds another header line.
-				_bookings.Insert(0, sb.ToString());
-
-				result.Bytes = Encoding.UTF8.GetBytes(string.Join(string.Empty, _bookings));
+				// The header goes before the stored bookings without being stored itself, so each
+				// further call to CreateFile gives the same file.
+				result.Bytes = Encoding.UTF8.GetBytes(sb.ToString() + string.Join(string.Empty, _bookings));
 			}
 			catch (Exception)
 			{

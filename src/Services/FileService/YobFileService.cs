@@ -61,9 +61,9 @@ namespace AccountancyBookingLibrary.Services.FileService
 				booker.Add(new XElement("inv_nr", booking.InvoiceNumber));
 				booker.Add(new XElement("acct_nr", bookingRule.Ledger));
 				booker.Add(new XElement("trn_desc", booking.Description));
-				// Each rule element carries the full invoice price of the booking, not the rule's
-				// own amount.
-				booker.Add(new XElement("amount", booking.InvoicePrice));
+				// Each rule element carries the rule's own amount excluding VAT; the VAT goes in
+				// vat_amt.
+				booker.Add(new XElement("amount", bookingRule.PriceExclusive));
 				booker.Add(new XElement("vat_code", bookingRule.Btw.Card));
 				booker.Add(new XElement("vat_amt", bookingRule.Btw.Price));
 				booker.Add(new XElement("cost_code"));

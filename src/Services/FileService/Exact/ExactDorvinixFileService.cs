@@ -54,10 +54,10 @@ namespace AccountancyBookingLibrary.Services.FileService.Exact
                 Separator, booking.CustomerCard, Separator, this.Period, Separator) + Quotes + Separator);
 
             // 4 - Factuurnummer Alfanumeriek veld (20)
-            sbInvoiceLine.Append(@"""" + booking.BookNumber + @"""" + Separator);
+            sbInvoiceLine.Append(@"""" + booking.BookNumber?.Replace(@"""", @"""""") + @"""" + Separator);
 
             // 5 - Omschrijving Alfanumeriek veld (30)
-            sbInvoiceLine.Append(@"""" + booking.Description + @"""" + Separator);
+            sbInvoiceLine.Append(@"""" + booking.Description?.Replace(@"""", @"""""") + @"""" + Separator);
 
             // 6 - Factuurdatum Datumveld DDMMYY (geldige periode/dagboek)
             sbInvoiceLine.Append(string.Format(@"""{0:ddMMyy}""{1}""{2}""{3}{4}{5}", booking.InvoiceDate, Separator, bookingRule.Ledger, Separator, Quotes, Separator) + Quotes + Separator);
@@ -137,10 +137,10 @@ namespace AccountancyBookingLibrary.Services.FileService.Exact
                 Separator, booking.CustomerCard, Separator , this.Period, Separator) + Quotes + Separator);
 
             // 4 - Factuurnummer Alfanumeriek veld (20)
-            sbInvoiceLine.Append(@"""" + booking.BookNumber + @"""" + Separator);
+            sbInvoiceLine.Append(@"""" + booking.BookNumber?.Replace(@"""", @"""""") + @"""" + Separator);
 
             // 5 - Omschrijving Alfanumeriek veld (30)
-            sbInvoiceLine.Append(@"""" + booking.Description + @"""" + Separator);
+            sbInvoiceLine.Append(@"""" + booking.Description?.Replace(@"""", @"""""") + @"""" + Separator);
 
             // 6 - Factuurdatum Datumveld DDMMYY (geldige periode/dagboek)
             sbInvoiceLine.Append(string.Format(@"""{0:ddMMyy}""{1}""{2}""{3}{4}{5}", booking.InvoiceDate, Separator, bookingRule.Ledger, Separator, Quotes, Separator) + Quotes + Separator);

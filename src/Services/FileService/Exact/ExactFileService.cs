@@ -70,7 +70,7 @@ namespace AccountancyBookingLibrary.Services.FileService.Exact
 			string firstColumn = "0" + Separator;
 			// "I" marks a purchase line; the journal card and period follow it quoted.
 			string secondColumn = string.Format("\"I\"{0}\"{1}\"{2}\"{3}\"{4}", Separator, booking.CustomerCard, Separator, Period, Separator);
-			string thirdColoumn = Quotes + Separator + "\"" + booking.BookNumber + "\"" + Separator + "\"" + booking.Description + "\"" + Separator;
+			string thirdColoumn = Quotes + Separator + "\"" + booking.BookNumber?.Replace("\"", "\"\"") + "\"" + Separator + "\"" + booking.Description?.Replace("\"", "\"\"") + "\"" + Separator;
 			// Dates are written as ddMMyy, for example 5 March 2024 gives "050324".
 			string fourthColoumn = string.Format("\"{0:ddMMyy}\"{1}{2}{3}{4}{5}", booking.InvoiceDate.Value, Separator, Quotes, Separator, Quotes, Separator);
 			// Amounts use the current culture's ToString, so a decimal comma is changed into a
@@ -100,7 +100,7 @@ namespace AccountancyBookingLibrary.Services.FileService.Exact
 			// description so each one can be read alone.
 			string first = "1" + Separator;
 			string second = string.Format("\"I\"{0}\"{1}\"{2}\"{3}\"{4}", Separator, booking.CustomerCard, Separator, Period, Separator);
-			string third = Quotes + Separator + "\"" + booking.BookNumber + "\"" + Separator + "\"" + booking.Description + "\"" + Separator;
+			string third = Quotes + Separator + "\"" + booking.BookNumber?.Replace("\"", "\"\"") + "\"" + Separator + "\"" + booking.Description?.Replace("\"", "\"\"") + "\"" + Separator;
 			string fourth = string.Format("\"{0:ddMMyy}\"{1}\"{2}\"{3}{4}{5}", booking.InvoiceDate.Value, Separator, bookingRule.Ledger, Separator, Quotes, Separator);
 			string fifth = Quotes + Separator + Quotes + Separator + bookingRule.PriceExclusive.Value.ToString().Replace(",", ".") + Separator + Quotes + Separator + Quotes + Separator + Separator;
 
@@ -154,7 +154,7 @@ namespace AccountancyBookingLibrary.Services.FileService.Exact
 			// "V" marks a sales line; sales rows put the relation code in the fourth group,
 			// purchase rows in the fifth.
 			string second = string.Format("\"V\"{0}\"{1}\"{2}\"{3}\"{4}", Separator, booking.CustomerCard, Separator, Period, Separator);
-			string third = Quotes + Separator + "\"" + booking.BookNumber + "\"" + Separator + "\"" + booking.Description + "\"" + Separator;
+			string third = Quotes + Separator + "\"" + booking.BookNumber?.Replace("\"", "\"\"") + "\"" + Separator + "\"" + booking.Description?.Replace("\"", "\"\"") + "\"" + Separator;
 			string fourth = string.Format("\"{0:ddMMyy}\"{1}{2}{3}\"{4}\"{5}", booking.InvoiceDate.Value, Separator, Quotes, Separator, booking.Relation.Code, Separator);
 			// Uses ToString on the nullable value, so a missing price yields an empty field rather
 			// than an exception, unlike the purchase rows.
@@ -179,7 +179,7 @@ namespace AccountancyBookingLibrary.Services.FileService.Exact
 
 			string first = "1" + Separator;
 			string second = string.Format("\"V\"{0}\"{1}\"{2}\"{3}\"{4}", Separator, booking.CustomerCard, Separator, Period, Separator);
-			string third = Quotes + Separator + "\"" + booking.BookNumber + "\"" + Separator + "\"" + booking.Description + "\"" + Separator;
+			string third = Quotes + Separator + "\"" + booking.BookNumber?.Replace("\"", "\"\"") + "\"" + Separator + "\"" + booking.Description?.Replace("\"", "\"\"") + "\"" + Separator;
 			string fourth = string.Format("\"{0:ddMMyy}\"{1}\"{2}\"{3}{4}{5}", booking.InvoiceDate.Value, Separator, bookingRule.Ledger, Separator, Quotes, Separator);
 			// Nullable ToString here gives an empty field when there is no value, where the
 			// purchase builder would throw.

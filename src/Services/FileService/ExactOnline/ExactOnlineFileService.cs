@@ -270,14 +270,14 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
 
         /// <summary>
         /// With btw true the value is the VAT price, otherwise the exclusive price. The base amount
-        /// is the exclusive price in both cases, and Btw must not be null either way.
+        /// is the exclusive price in both cases. A rule without Btw gets no VAT element.
         /// </summary>
         static XElement CreateAmountBookingRule(BookingRule br, bool btw = false)
         {
             var amountElement = new XElement("Amount");
             amountElement.Add(new XElement("Currency", new XAttribute("code", "EUR")));
             amountElement.Add(new XElement("Value", !btw ? br.PriceExclusive.Value : br.Btw.Price));
-            amountElement.Add(new XElement("VAT", new XAttribute("code", br.Btw.Code)));
+            amountElement.Add(br.Btw != null ? new XElement("VAT", new XAttribute("code", br.Btw.Code)) : null);
             amountElement.Add(new XElement("VATBaseAmount", br.PriceExclusive.Value));
 
             return amountElement;
@@ -382,11 +382,9 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
             // Hold a count for the line number
             int countLine = 1;
 
-            // VAT totals are grouped by Btw.Card. The first rule of each group is stored as the
-            // group total and then added to. After this call that rule object holds the summed
-            // amounts. For example, rules of 100 and 50 on one card leave the first rule at 150.
-            // Its own line keeps 100, because the value was already turned into text when its
-            // element was created.
+            // VAT totals are grouped by Btw.Card. A copy of the first rule of each group is stored
+            // as the group total and then added to, so the caller's rules keep their own amounts.
+            // For example, rules of 100 and 50 on one card give a total of 150.
             System.Collections.Generic.Dictionary<string, BookingRule> bookingBTW = new System.Collections.Generic.Dictionary<string, BookingRule>();
             foreach (var bookingRule in booking.BookingRules)
             {
@@ -395,8 +393,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
                     bookingRule.PriceExclusive = bookingRule.PriceExclusive * requestedPrice;
                 }
                 var gltransactionlineNew = CreateGlTransactionLineBookingRule(bookingRule, countLine);
-                // A rule without Btw still gets its line, but CreateAmountBookingRule reads
-                // Btw.Code, so it needs Btw to be set.
+                // A rule without Btw still gets its line, without a VAT code.
                 if (bookingRule.Btw != null)
                 {
                     if (this.BookingType == BookingType.Sales)
@@ -410,7 +407,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
                     }
                     else
                     {
-                        bookingBTW.Add(bookingRule.Btw.Card, bookingRule);
+                        bookingBTW.Add(bookingRule.Btw.Card, new BookingRule { PriceExclusive = bookingRule.PriceExclusive, Btw = new Btw { Card = bookingRule.Btw.Card, Code = bookingRule.Btw.Code, Price = bookingRule.Btw.Price } });
                     }
                 }
 

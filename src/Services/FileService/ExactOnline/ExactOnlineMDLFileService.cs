@@ -24,11 +24,14 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
         {
             int id = -1; //purchase require negative prices
 
-            // Mutates the caller's booking, so calling this twice flips the sign back. A null
-            // InvoicePrice stays null here and fails later at .Value in line 0.
+            // The caller's total is flipped for the build and flipped back after it, so exporting
+            // the booking again gives the same file. A null InvoicePrice stays null here and fails
+            // later at .Value in line 0.
+            booking.InvoicePrice = booking.InvoicePrice * id;
+            XElement transaction = CreateGlTransactionMDL(booking);
             booking.InvoicePrice = booking.InvoicePrice * id;
 
-            return CreateGlTransactionMDL(booking);
+            return transaction;
         }
 
         /// <summary>
@@ -43,9 +46,9 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
             {
                 bookingRule.PriceExclusive = bookingRule.PriceExclusive * id;
 
-                // Throws when a rule has no Btw, although CreateGlTransactionMDL allows a null
-                // Btw.
-                bookingRule.Btw.Price = bookingRule.Btw.Price * id;
+                // A rule without Btw has no VAT to flip.
+                if (bookingRule.Btw != null)
+                    bookingRule.Btw.Price = bookingRule.Btw.Price * id;
             }
 
             return CreateGlTransactionMDL(booking);
@@ -100,7 +103,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
         }
         /// <summary>
         /// VAT lines all share line number 9999, so several VAT cards give duplicate line
-        /// attributes. The ledger is taken from the first rule seen for that card.
+        /// attributes. The ledger is the VAT card.
         /// </summary>
         private XElement CreateGlTransactionLineMDLVat(BookingRule bookingRule, Booking booking)
         {
@@ -109,7 +112,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
             glTransactionLine.Add(FinYear);
             glTransactionLine.Add(FinPeriod);
 
-            glTransactionLine.Add(CreateGLAccount(bookingRule.Ledger));
+            glTransactionLine.Add(CreateGLAccount(bookingRule.Btw.Card));
 
             glTransactionLine.Add(new XElement("Description", booking.Description));
 
@@ -140,8 +143,8 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
             glTransaction.Add(invoice);
 
             int line = 1;
-            // Groups VAT by Btw.Card. The first rule for a card is stored by reference and used as
-            // the accumulator.
+            // Groups VAT by Btw.Card. A copy of the first rule for a card is stored and used as the
+            // accumulator, so the caller's rules keep their own amounts.
             Dictionary<string, BookingRule> BtwCodes = new Dictionary<string, BookingRule>();
             foreach (BookingRule bookingRule in booking.BookingRules)
             {
@@ -152,17 +155,14 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
                     // A null Card throws here, since it is used as a dictionary key.
                     if (BtwCodes.ContainsKey(bookingRule.Btw.Card))
                     {
-                        // Adding to the stored rule changes that rule itself. Its own line was
-                        // already added with the old value, but the sum still changes the VAT
-                        // line. With rules of 100/21 and 50/10.5 on one card, the VAT line shows
-                        // 31.5.
+                        // With rules of 100/21 and 50/10.5 on one card, the VAT line shows 31.5.
                         BtwCodes[bookingRule.Btw.Card].PriceExclusive = BtwCodes[bookingRule.Btw.Card].PriceExclusive + bookingRule.PriceExclusive;
 
                         BtwCodes[bookingRule.Btw.Card].Btw.Price = BtwCodes[bookingRule.Btw.Card].Btw.Price + bookingRule.Btw.Price;
                     }
                     else
                     {
-                        BtwCodes.Add(bookingRule.Btw.Card, bookingRule);
+                        BtwCodes.Add(bookingRule.Btw.Card, new BookingRule { PriceExclusive = bookingRule.PriceExclusive, Btw = new Btw { Card = bookingRule.Btw.Card, Price = bookingRule.Btw.Price } });
                     }
                 }
 

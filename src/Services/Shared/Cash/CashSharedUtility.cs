@@ -40,8 +40,8 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
             r301.Add(new XElement("F477", booking.InvoiceNumber.SetMaxLenght(16)));
             cash.Add(r301);
 
-            // Collects VAT per VAT card. The value is the first booking rule seen for that card,
-            // and later rules with the same card add their amounts into it.
+            // Collects VAT per VAT card. The value is a copy of the first booking rule seen for that
+            // card, and later rules with the same card add their amounts into it.
             System.Collections.Generic.Dictionary<string, BookingRule> bookingRules = new System.Collections.Generic.Dictionary<string, BookingRule>();
             foreach (BookingRule bookingRule in booking.BookingRules)
             {
@@ -60,8 +60,8 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
 
                 if (bookingRule.Btw != null)
                 {
-                    // The totals are added into the stored rule and its Btw object, which are the
-                    // caller's own objects, so the booking's data changes as a side effect.
+                    // The totals are added into the stored copy, so the caller's booking keeps its
+                    // own amounts.
                     if (bookingRules.ContainsKey(bookingRule.Btw.Card))
                     {
                         var test = bookingRules[bookingRule.Btw.Card].Btw;
@@ -76,7 +76,7 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
                         // their net amount.
                         if (bookingRule.Btw.Price != 0)
                         {
-                            bookingRules.Add(bookingRule.Btw.Card, bookingRule);
+                            bookingRules.Add(bookingRule.Btw.Card, new BookingRule { PriceExclusive = bookingRule.PriceExclusive, Btw = new Btw { Price = bookingRule.Btw.Price } });
                         }
                     }
                 }
