@@ -87,7 +87,8 @@ namespace StandIns
 
         /// <summary>
         /// The reason an entry is refused, or null: the journal, relation, GL accounts and VAT
-        /// codes it names must be held, and an attachment's document must exist.
+        /// codes it names must be held, and an attachment must have content and its document must
+        /// exist.
         /// </summary>
         private string Check(string endpoint, JObject body)
         {
@@ -109,6 +110,8 @@ namespace StandIns
                     }
                     return null;
                 case "DocumentAttachments":
+                    if (string.IsNullOrEmpty((string)body["Attachment"]))
+                        return "Bijlage is leeg";
                     return PostedTo("Documents").Any(d => (Guid)d["ID"] == (Guid)body["Document"]) ? null : "Document " + body["Document"] + " bestaat niet";
                 case "Accounts":
                 case "Documents":

@@ -1,7 +1,7 @@
 // Stand-in for the Reeleezee taxonomy SOAP service (TaxonomyWebService.asmx), as
 // ReeleezeeWebservice calls it: Import of a taxonomy XML document. The caller fills the users;
-// per user the stand-in keeps the customers and vendors imported and checks and keeps the
-// invoices imported.
+// per user the stand-in keeps the customers and vendors imported (a relation needs a FullName)
+// and checks and keeps the invoices imported.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,6 +65,8 @@ namespace StandIns
             {
                 foreach (XElement item in list.Elements())
                 {
+                    if ((item.Name.LocalName == "Customer" || item.Name.LocalName == "Vendor") && !item.Descendants().Any(e => e.Name.LocalName == "FullName"))
+                        return "Relatie zonder naam";
                     switch (list.Name.LocalName + "/" + item.Name.LocalName)
                     {
                         case "CustomerList/Customer":

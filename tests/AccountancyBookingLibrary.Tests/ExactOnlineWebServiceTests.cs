@@ -53,6 +53,7 @@ namespace AccountancyBookingLibrary.Tests
         public async Task Sales_booking_creates_the_customer_and_stores_the_entry()
         {
             IBookingService service = await Service(BookingType.Sales);
+            ((IHasBookDate)service).SetBookDate(new DateTime(2024, 4, 1));
 
             Result result = await service.DoBookingWithValidation(Sample.Booking());
 
@@ -61,6 +62,7 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal(new[] { "1001", "Bakkerij 1001", "Dorpsstraat 12", "C" }, new[] { "Code", "Name", "AddressLine1", "Status" }.Select(f => (string)account[f]));
             JObject entry = exact.PostedTo("SalesEntries").Single();
             Assert.Equal("VRK", (string)entry["Journal"]);
+            Assert.Equal(new DateTime(2024, 4, 1), (DateTime)entry["EntryDate"]);
             Assert.Equal(2024001, (int)entry["InvoiceNumber"]);
             Assert.Equal((Guid)account["ID"], (Guid)entry["Customer"]);
             JToken line = entry["SalesEntryLines"][1];
@@ -93,6 +95,12 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Equal("Factuur 2024001.pdf", (string)attachment["FileName"]);
             Assert.Equal(Convert.ToBase64String(booking.Attachment), (string)attachment["Attachment"]);
             Assert.Equal((Guid)document["ID"], (Guid)entry["Document"]);
+
+            booking.InvoiceNumber = "2024002";
+            booking.Attachment = new byte[0];
+            Result refused = await service.DoBooking(booking);
+            Assert.False(refused.Valid);
+            Assert.Contains("fout bij aanmaken documentbijlage", refused.Errors);
         }
 
         [Fact]
@@ -107,6 +115,23 @@ namespace AccountancyBookingLibrary.Tests
             Assert.False(result.Valid);
             Assert.Contains("bij opvragen grootboek inkoopboek/verkoopboek 9999 fout", result.Errors);
             Assert.Empty(exact.Posted);
+        }
+
+        [Fact]
+        public async Task Unknown_journal_and_vat_code_are_refused_on_every_booking()
+        {
+            IBookingService service = await Service(BookingType.Sales);
+            Booking booking = Sample.Booking();
+            booking.JournalCode = "MEM";
+            booking.BookingRules[1].Btw.Code = "9";
+
+            await service.DoBooking(booking);
+            Result again = await service.DoBooking(booking);
+
+            Assert.False(again.Valid);
+            Assert.Contains("bij dagboek  MEM opvragen fout", again.Errors);
+            Assert.Contains("bij btwcode 9 opvragen fout", again.Errors);
+            Assert.Empty(exact.PostedTo("SalesEntries"));
         }
 
         [Fact]

@@ -75,6 +75,13 @@ namespace AccountancyBookingLibrary.Tests
             XElement invoice = user.PurchaseInvoices.Single();
             Assert.Equal("2024001", Value(invoice, "Reference"));
             Assert.Equal("21", Value(invoice, "VatAmount"));
+
+            Booking nameless = Sample.Booking("2024002");
+            nameless.Relation.Name = null;
+            Result refused = await service.DoBooking(nameless);
+            Assert.False(refused.Valid);
+            Assert.Equal(new[] { "Relatie zonder naam" }, refused.Errors);
+            Assert.Single(user.PurchaseInvoices);
         }
 
         [Fact]

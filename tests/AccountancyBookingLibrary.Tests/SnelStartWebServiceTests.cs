@@ -73,6 +73,7 @@ namespace AccountancyBookingLibrary.Tests
             Assert.Single(Administratie.Relaties);
             InkoopboekingModel boeking = Administratie.Inkoopboekingen.Single();
             Assert.Equal(Administratie.Relaties[0].Id, boeking.Leverancier.Id);
+            Assert.Equal(new[] { BtwSoortModel.Laag, BtwSoortModel.Hoog }, boeking.Boekingsregels.Select(r => r.BtwSoort).ToArray());
             Assert.Empty(Administratie.Verkoopboekingen);
         }
 

@@ -87,6 +87,19 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
+        public async Task Each_administration_books_with_its_own_sign_in()
+        {
+            IBookingService signedIn = Service(Config(), BookingType.Sales);
+            TwinfieldWebServiceConfig notSignedIn = Config("NLA002");
+            notSignedIn.OAuthConfig.RefreshToken = null;
+            Service(notSignedIn, BookingType.Sales);
+
+            Result result = await signedIn.DoBooking(Sample.Booking());
+
+            Assert.True(result.Valid, string.Join("; ", result.Errors));
+        }
+
+        [Fact]
         public async Task Unknown_ledger_comes_back_with_the_office_message()
         {
             IBookingService service = Service(Config(), BookingType.Sales);

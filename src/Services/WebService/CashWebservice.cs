@@ -112,10 +112,11 @@ namespace AccountancyBookingLibrary.Services.WebService
                                 response.Valid = true;
                                 break;
                             }
-                            else
-                            {
-                                response.Errors.Add("Fout bij opvragen webservice: Onjuiste administratiecode");
-                            }
+                        }
+                        // The wrong code is reported once, and only when no code matched.
+                        if (!response.Valid)
+                        {
+                            response.Errors.Add("Fout bij opvragen webservice: Onjuiste administratiecode");
                         }
                     }
                     else

@@ -190,7 +190,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             }
             else
             {
-                string error = responseJson["error"].ToString() ?? "";
+                string error = responseJson?["error"]?.ToString() ?? "";
                 result.Valid = false;
                 result.Errors.Add("Er is iets fout gegaan bij het opvragen van tokens");
                 result.Errors.Add(error);
@@ -254,9 +254,11 @@ namespace AccountancyBookingLibrary.Services.WebService
                 result.Valid = false;
                 result.Errors.Add("bij btwcode " + vatcode + " opvragen fout");
             }
-
-            // The code is cached with whatever Guid the lookup returned.
-            this.CheckedVatCodes.Add(vatcode, request.Result);
+            else
+            {
+                // Only a found code is cached, so a failed one is looked up again next time.
+                this.CheckedVatCodes.Add(vatcode, request.Result);
+            }
 
             return result;
         }
@@ -286,9 +288,11 @@ namespace AccountancyBookingLibrary.Services.WebService
                 result.Valid = false;
                 result.Errors.Add("bij dagboek  " + journalCode + " opvragen fout");
             }
-
-            // The code is cached with whatever Guid the lookup returned.
-            this.CheckedJournalCodes.Add(journalCode, request.Result);
+            else
+            {
+                // Only a found code is cached, so a failed one is looked up again next time.
+                this.CheckedJournalCodes.Add(journalCode, request.Result);
+            }
 
             return result;
         }
@@ -597,10 +601,10 @@ namespace AccountancyBookingLibrary.Services.WebService
 
             var requestMessage = new HttpRequestMessage(HttpMethod.Post, string.Format("{0}/{1}/{2}/{3}/{4}/{5}", Urls.ApiUrl, Api, Apiversion, Division, postMessage.Service, postMessage.Endpoint));
 
-            // This sets the header on the shared static client, so it applies to every request
-            // from every instance. Without it, a POST or PUT may first wait for a 100-continue
-            // reply before sending the body.
-            Client.DefaultRequestHeaders.ExpectContinue = false;
+            // The header is set on this request, not on the shared static client that other
+            // requests read at the same time. Without it, a POST or PUT may first wait for a
+            // 100-continue reply before sending the body.
+            requestMessage.Headers.ExpectContinue = false;
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
             requestMessage.Content = new StringContent(postMessage.JSON, Encoding.UTF8, "application/json");
 
@@ -664,7 +668,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             // The entity key uses OData guid-literal syntax, e.g. .../SalesEntries(guid'...').
             var requestMessage = new HttpRequestMessage(HttpMethod.Put, string.Format("{0}/{1}/{2}/{3}/{4}/{5}(guid'{6}')", Urls.ApiUrl, Api, Apiversion, Division, putMessage.Service, putMessage.Endpoint, putMessage.Guid));
 
-            Client.DefaultRequestHeaders.ExpectContinue = false;
+            requestMessage.Headers.ExpectContinue = false;
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
             requestMessage.Content = new StringContent(putMessage.JSON, Encoding.UTF8, "application/json");
 
@@ -945,6 +949,11 @@ namespace AccountancyBookingLibrary.Services.WebService
                                     result.Errors.AddRange(bookingAttachement.Errors);
                                 }
                             }
+                            else
+                            {
+                                result.Valid = false;
+                                result.Errors.AddRange(attachment.Errors);
+                            }
                         }
                         else
                         {
@@ -1033,12 +1042,13 @@ namespace AccountancyBookingLibrary.Services.WebService
             // number is used for both the entry number and the invoice number.
             exactOnlineBooking.EntryNumber = int.Parse(booking.InvoiceNumber);
             // InvoiceDate must have a value, or .Value throws. The period is the month (1 to 12)
-            // and the year is the calendar year of the invoice date.
+            // and the year is the calendar year of the invoice date. The entry date is the book
+            // date from SetBookDate, or the invoice date when none is set.
             exactOnlineBooking.ReportingPeriod = booking.InvoiceDate.Value.Month;
             exactOnlineBooking.ReportingYear = booking.InvoiceDate.Value.Year;
             exactOnlineBooking.Journal = booking.JournalCode;
             exactOnlineBooking.InvoiceNumber = int.Parse(booking.InvoiceNumber);
-            exactOnlineBooking.EntryDate = booking.InvoiceDate.Value;
+            exactOnlineBooking.EntryDate = BookDate ?? booking.InvoiceDate.Value;
             exactOnlineBooking.Description = booking.Description;
 
             // A relation code that is not in the cache leaves Supplier as Guid.Empty.
@@ -1086,7 +1096,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             exactOnlineBooking.ReportingYear = booking.InvoiceDate.Value.Year;
             exactOnlineBooking.Journal = booking.JournalCode;
             exactOnlineBooking.InvoiceNumber = int.Parse(booking.InvoiceNumber);
-            exactOnlineBooking.EntryDate = booking.InvoiceDate.Value;
+            exactOnlineBooking.EntryDate = BookDate ?? booking.InvoiceDate.Value;
             exactOnlineBooking.Description = booking.Description;
 
             // A relation code that is not in the cache leaves Customer as Guid.Empty.
@@ -1164,7 +1174,14 @@ namespace AccountancyBookingLibrary.Services.WebService
                 return response;
             }
 
-            await AuthorizeRequest();
+            // A failed token refresh is reported as it is; no request is sent without a token.
+            var authorisation = await AuthorizeRequest();
+            if (!authorisation.Valid)
+            {
+                response.Valid = false;
+                response.Errors.AddRange(authorisation.Errors);
+                return response;
+            }
 
             // Reads the current division. GetRequest, PostRequest and PutRequest all put Division
             // into their URLs, so this has to run before any booking; until then Division is 0.

@@ -75,8 +75,8 @@ namespace AccountancyBookingLibrary.Services.WebService
                 this.SessionID = loginResult.SessionId;
 
                 // Due time zero sends the first keep-alive at once, then every 25 minutes. Calling
-                // this method again replaces the timer without disposing the previous one, so the
-                // old one keeps firing until collected.
+                // this method again stops the previous timer before it is replaced.
+                this.Timer?.Dispose();
                 this.Timer = new Timer(this.KeepSessionAlive, "tick...", TimeSpan.Zero,
                     TimeSpan.FromMinutes(25));
             }
@@ -520,22 +520,31 @@ namespace AccountancyBookingLibrary.Services.WebService
         //keep alive
         private async void KeepSessionAlive(object state)
         {
-            KeepSessionResponse keepsession = await this.MuisClient.KeepSessionAsync(new KeepSessionRequest()
+            // A failed keep-alive is left to the next request, which then meets the ended session;
+            // an exception escaping this timer callback would end the process.
+            try
             {
-                PartnerKey = this.SubscriptionKey,
-                Omgevingscode = this.AdministrationKey,
-                SessionId = this.SessionID
-            });
+                KeepSessionResponse keepsession = await this.MuisClient.KeepSessionAsync(new KeepSessionRequest()
+                {
+                    PartnerKey = this.SubscriptionKey,
+                    Omgevingscode = this.AdministrationKey,
+                    SessionId = this.SessionID
+                });
+            }
+            catch (Exception)
+            {
+            }
         }
 
         /// <summary>
-        /// Always reports Valid regardless of the service's answer; the timer keeps running after
-        /// logout.
+        /// Always reports Valid regardless of the service's answer. The keep-alive timer stops; a
+        /// new login starts it again.
         /// </summary>
         public async Task<Result> Logout()
         {
             Result response = new Result();
             response.Valid = true;
+            this.Timer?.Dispose();
 
             LogoutResponse logoutResult = await this.MuisClient.LogoutAsync(new LogoutRequest()
             {

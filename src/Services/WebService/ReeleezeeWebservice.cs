@@ -113,8 +113,12 @@ namespace AccountancyBookingLibrary.Services.WebService {
             XDocument vendorImport = GenerateImport(GenerateVendor(b.Relation), "Reactivate");
             response = await this.ImportAtWebservice(vendorImport);
 
-            XDocument purchaseImport = GenerateImport(GeneratePurchaseinvoice(b), "Reject");
-            response = await this.ImportAtWebservice(purchaseImport);
+            if (response.Valid) {
+                // As for sales, the invoice is sent only when the vendor import succeeded;
+                // otherwise the vendor error is returned.
+                XDocument purchaseImport = GenerateImport(GeneratePurchaseinvoice(b), "Reject");
+                response = await this.ImportAtWebservice(purchaseImport);
+            }
 
             return response;
         }
@@ -129,9 +133,9 @@ namespace AccountancyBookingLibrary.Services.WebService {
 
             XmlDocument importDocument = import.ToXmlDocument();
 
-            // The import XML is sent as a byte array together with the configured credentials. The
-            // final argument is passed as false.
-            var resultImport = await ReeleezeeSoapClient.ImportAsync(Config.UserName, Config.Password, Encoding.Default.GetBytes(importDocument.OuterXml), false);
+            // The import XML is sent as UTF-8 bytes, the encoding its declaration names, together
+            // with the configured credentials. The final argument is passed as false.
+            var resultImport = await ReeleezeeSoapClient.ImportAsync(Config.UserName, Config.Password, Encoding.UTF8.GetBytes(importDocument.OuterXml), false);
 
             XmlDocument resultdoc = new System.Xml.XmlDocument();
             // The service returns the result XML as bytes, so it is loaded from a stream and then

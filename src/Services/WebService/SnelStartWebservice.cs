@@ -184,28 +184,28 @@ namespace AccountancyBookingLibrary.Services.WebService
                     // code is not an integer, BtwSoort keeps its default value and goes through
                     // the switch that way.
                     if (int.TryParse(bookingrule.Btw.Code, out int code)) btwboekingregel.BtwSoort = (BtwBoekingSoortModel)code;
-                    // Maps the booking VAT type to the line VAT type. Cases that only break leave
-                    // the line's BtwSoort unset. Values outside the listed cases fall back to
-                    // HoogLaag.
+                    // Maps the booking VAT type to the line VAT type; the four basic types map
+                    // one-to-one, as for sales. Cases that only break leave the line's BtwSoort
+                    // unset. Values outside the listed cases fall back to HoogLaag.
                     switch (btwboekingregel.BtwSoort)
                     {
                         case BtwBoekingSoortModel.HoogLaag:
                             inkoopboekingregel.BtwSoort = BtwSoortModel.HoogLaag;
                             break;
                         case BtwBoekingSoortModel.Hoog:
-                            break;
-                        case BtwBoekingSoortModel.Laag:
-                            break;
-                        case BtwBoekingSoortModel.Nihil:
-                            break;
-                        case BtwBoekingSoortModel.BtwVerlegd:
                             inkoopboekingregel.BtwSoort = BtwSoortModel.Hoog;
                             break;
-                        case BtwBoekingSoortModel.BtwVerleggingBuitenEU:
+                        case BtwBoekingSoortModel.Laag:
                             inkoopboekingregel.BtwSoort = BtwSoortModel.Laag;
                             break;
-                        case BtwBoekingSoortModel.Overig:
+                        case BtwBoekingSoortModel.Nihil:
                             inkoopboekingregel.BtwSoort = BtwSoortModel.Nihil;
+                            break;
+                        case BtwBoekingSoortModel.BtwVerlegd:
+                            break;
+                        case BtwBoekingSoortModel.BtwVerleggingBuitenEU:
+                            break;
+                        case BtwBoekingSoortModel.Overig:
                             break;
                         case BtwBoekingSoortModel.BtwVerleggingBinnenEU:
                             break;
@@ -563,13 +563,13 @@ namespace AccountancyBookingLibrary.Services.WebService
         /// Resolves everything a booking refers to before anything is posted. Countries are loaded
         /// first and awaited because creating a missing relation in the customer check looks its
         /// country up in that table. The customer and ledger checks then run concurrently. Errors
-        /// from both are collected only when at least one fails, so a passing check returns no
-        /// messages.
+        /// from both, and from a failed country request, are collected only when a check fails,
+        /// so a passing check returns no messages.
         /// </summary>
         private async Task<Result> Check(Booking booking)
         {
             Result response = new Result() { Valid = false };
-            await GetLanguagesAsync();
+            Result languages = await GetLanguagesAsync();
             Task<Result> customer = CheckCustomerCodeAsync(booking.Relation);
             Task<Result>ledger = GetLedgerCodeAsync(booking.BookingRules);
             var tasks = new Task<Result>[] { customer, ledger };
@@ -578,6 +578,7 @@ namespace AccountancyBookingLibrary.Services.WebService
                 response.Valid= true;
             else
             {
+                response.Errors.AddRange(languages.Errors);
                 foreach (var task in tasks)
                     response.Errors.AddRange(task.Result.Errors);
             }

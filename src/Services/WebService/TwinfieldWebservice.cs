@@ -18,10 +18,10 @@ namespace AccountancyBookingLibrary.Services.WebService
         int? _periodYear;
         readonly string _redirectUrl;
         /// <summary>
-        /// This field is static, so every constructor call replaces the client and token that all
-        /// instances share.
+        /// Each instance has its own client and token, so services for several administrations can
+        /// be used side by side.
         /// </summary>
-        static TwinfieldApi.TwinfieldApi _twinfieldApi;
+        readonly TwinfieldApi.TwinfieldApi _twinfieldApi;
 
         public event EventHandler OauthRefreshToken;
 
