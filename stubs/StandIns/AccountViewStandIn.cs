@@ -100,7 +100,7 @@ namespace StandIns
                 header["USR_LINK"] = new JArray(Rows(definitions[1], details[1]));
             string error = Unknown(company, "DJ1", (string)header["DJ_CODE"], "Dagboek")
                 ?? header["LINES"].Select(l => Unknown(company, "GL1", (string)l["ACCT_NR"], "Grootboekrekening")
-                    ?? (l["VAT_CODE"] == null ? null : Unknown(company, "VA1", (string)l["VAT_CODE"], "Btw-code"))).FirstOrDefault(e => e != null);
+                    ?? (string.IsNullOrEmpty((string)l["VAT_CODE"]) ? null : Unknown(company, "VA1", (string)l["VAT_CODE"], "Btw-code"))).FirstOrDefault(e => e != null);
             if (error != null)
                 return new Reply(400, "text/plain", error);
             company.Pages.Add(header);

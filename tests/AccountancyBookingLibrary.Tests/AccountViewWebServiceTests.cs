@@ -94,6 +94,24 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
+        public async Task Lines_keep_their_columns_without_vat_or_on_a_ledger_that_rejects_a_quantity()
+        {
+            company.Held["GL1"].Add(new JObject { ["ACCT_NR"] = "8200", ["QTY_MAND"] = 2, ["WGT_MAND"] = 3 });
+            IBookingService service = await Service(BookingType.Sales);
+            Booking booking = Sample.Booking();
+            booking.BookingRules[1].Ledger = "8200";
+            booking.BookingRules[1].Btw = null;
+
+            Result result = await service.DoBooking(booking);
+
+            Assert.True(result.Valid, string.Join("; ", result.Errors));
+            JToken[] lines = company.Pages.Single()["LINES"].ToArray();
+            string[] fields = { "ACCT_NR", "VAT_CODE", "VAT_AMT", "TRN_QTY", "TRN_WGT" };
+            Assert.Equal(new[] { "8000", "2", "21", "2.00", "5.00" }, fields.Select(f => (string)lines[0][f]));
+            Assert.Equal(new[] { "8200", "", "", "", "2.50" }, fields.Select(f => (string)lines[1][f]));
+        }
+
+        [Fact]
         public async Task Unknown_vat_code_is_refused_and_nothing_is_posted()
         {
             IBookingService service = await Service(BookingType.Sales);

@@ -84,9 +84,9 @@ namespace AccountancyBookingLibrary.Services.WebService
 
 
         private readonly Dictionary<string, string> DJ_Line_DefinitionsFields = new Dictionary<string, string>();
-        private static readonly Dictionary<string, string> DJ_Page_DefinitionsFields = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> DJ_Page_DefinitionsFields = new Dictionary<string, string>();
         private readonly Dictionary<string, string> Customer_DefinitionsFields = new Dictionary<string, string>();
-        private static readonly Dictionary<string, string> USR_LINK_DefinitionsFields = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> USR_LINK_DefinitionsFields = new Dictionary<string, string>();
 
 
         private readonly Dictionary<string, AccountViewJournal> CheckedJournalCodes = new Dictionary<string, AccountViewJournal>();
@@ -96,8 +96,8 @@ namespace AccountancyBookingLibrary.Services.WebService
 
         private void SetFieldDictionary()
         {
-            // The page and USR_LINK dictionaries are static and shared by all instances, so they
-            // are filled only once. The line and customer dictionaries belong to each instance.
+            // Every dictionary belongs to its instance, so instances made at the same time on
+            // different threads do not fill one dictionary together.
             if (DJ_Page_DefinitionsFields.Count == 0)
             {
                 DJ_Page_DefinitionsFields.Add("RowId", "C");
@@ -181,9 +181,8 @@ namespace AccountancyBookingLibrary.Services.WebService
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
             var webResponse = await Client.SendAsync(requestMessage);
             var responseString = await webResponse.Content.ReadAsStringAsync();
-            // The body is parsed before the status check, so an error body that is not a company
-            // list can throw here.
-            var responseResult = JsonConvert.DeserializeObject<List<CompanyResult>>(responseString);
+            // Only an OK body is a company list; an error body is not parsed.
+            var responseResult = webResponse.StatusCode == HttpStatusCode.OK ? JsonConvert.DeserializeObject<List<CompanyResult>>(responseString) : null;
 
             if (webResponse.StatusCode == HttpStatusCode.OK)
             {
@@ -254,9 +253,8 @@ namespace AccountancyBookingLibrary.Services.WebService
             }
             else
             {
-                // Indexing a missing "error" property returns null, so ToString would throw before
-                // the ?? fallback applies.
-                var error = responseJson["error"].ToString() ?? "";
+                // A body without an "error" property gives an empty error text.
+                var error = responseJson?["error"]?.ToString() ?? "";
                 result.Valid = false;
                 result.Errors.Add($"Er is iets fout gegaan bij het opvragen van tokens");
                 result.Errors.Add(error);
@@ -508,13 +506,16 @@ namespace AccountancyBookingLibrary.Services.WebService
                             Result resultAddCustomer = await AddCustomer(booking);
                             if (!resultAddCustomer.Valid)
                             {
-                                // A failed creation still leaves the check valid; its errors are
-                                // kept only as messages.
-                                result.Valid = true;
+                                // A failed creation makes the check invalid, so nothing is booked
+                                // for a relation that does not exist.
+                                result.Valid = false;
                                 result.Errors.AddRange(resultAddCustomer.Errors);
                             }
                         }
                     }
+                    // A relation whose update or creation failed is checked again next time.
+                    if (!result.Valid)
+                        CheckedCustomers.Remove(booking.Relation.Code);
                 }
             }
             else
@@ -640,6 +641,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             }
             else
             {
+                result.Valid = false;
                 result.Errors.Add($"bij dagboek  {journalCode} opvragen fout");
 
             }
@@ -763,7 +765,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             {
                 BusinessObject = businessObject,
                 FilterField = relation.Code,
-                SelectField = "CONTACT.SUB_NR,CONTACT.CRED_SHOW,CONTACT.ACCT_NR",
+                SelectField = "CONTACT.SUB_NR,CONTACT.CRED_SHOW,CONTACT.DEB_SHOW,CONTACT.ACCT_NR",
                 WhereField = "SUB_NR",
                 FieldLength = 10
             };
@@ -855,7 +857,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             // Filter values are padded with spaces to the field width and matched with
             // EqualsExact, so "21" becomes "21        " for a width of 10. PageSize=1 returns at
             // most the first match.
-            string uri = $"{Urls.ApiUrl}/accountviewdata?BusinessObject={requestMessage.BusinessObject}&PageSize=1&Fields={requestMessage.SelectField}&FilterControlSource1={requestMessage.WhereField}&FilterOperator1=EqualsExact&FilterValueType1=C&FilterValue1={FillLengthWithSpaces(requestMessage.FilterField, requestMessage.FieldLength)}&FilterIsListOfValues1=false";
+            string uri = $"{Urls.ApiUrl}/accountviewdata?BusinessObject={requestMessage.BusinessObject}&PageSize=1&Fields={requestMessage.SelectField}&FilterControlSource1={requestMessage.WhereField}&FilterOperator1=EqualsExact&FilterValueType1=C&FilterValue1={Uri.EscapeDataString(FillLengthWithSpaces(requestMessage.FilterField, requestMessage.FieldLength))}&FilterIsListOfValues1=false";
             if (getAll)
             {
                 // The getAll variant leaves out the filter and asks for up to 1000 records.
@@ -1100,9 +1102,9 @@ namespace AccountancyBookingLibrary.Services.WebService
                 row.Values.Add("0");
                 row.Values.Add(b.Description);
 
-                // Throws if PriceExclusive is null; the header total in
-                // CreateDJPageAccountviewDataTable skips null prices instead.
-                decimal bookingRulePrice = (decimal)bookingRule.PriceExclusive;
+                // A missing price counts as 0, as in the header total in
+                // CreateDJPageAccountviewDataTable.
+                decimal bookingRulePrice = bookingRule.PriceExclusive ?? 0;
                 // Reads the journal cached by CheckJournalCode, so DoChecks must have run for this
                 // journal code first; a missing key throws KeyNotFoundException.
                 if (CheckedJournalCodes[b.JournalCode].GrossFlag)
@@ -1119,12 +1121,17 @@ namespace AccountancyBookingLibrary.Services.WebService
                 // is turned into the dot the API expects; 12,50 is sent as 12.50.
                 row.Values.Add(bookingRulePrice.ToString().Replace(",", "."));
                 row.Values.Add(bookingRule.Ledger);
-                // Without a VAT code no values are added here, so TRN_QTY and TRN_WGT move two
-                // places forward in the row.
+                // Without VAT, VAT_CODE and VAT_AMT are left empty, so TRN_QTY and TRN_WGT keep
+                // their places in the row.
                 if (bookingRule.Btw != null)
                 {
                     row.Values.Add(bookingRule.Btw.Code);
                     row.Values.Add(bookingRule.Btw.Price.ToString().Replace(",", "."));
+                }
+                else
+                {
+                    row.Values.Add(string.Empty);
+                    row.Values.Add(string.Empty);
                 }
                 
                 // ledger controle
@@ -1136,10 +1143,9 @@ namespace AccountancyBookingLibrary.Services.WebService
                 }
                 else
                 {
-                    // This changes the definition dictionary of the instance, so later bookings on
-                    // the same instance no longer send TRN_QTY, even for ledgers where it is
-                    // required or optional.
-                    DJ_Line_DefinitionsFields.Remove("TRN_QTY");
+                    // A ledger that rejects a quantity gets an empty TRN_QTY, so every row keeps
+                    // the fields of the shared definition.
+                    row.Values.Add(string.Empty);
                 }
 
                 if ((Int32)CheckedLedgerCodes[bookingRule.Ledger].Weight == 0 || CheckedLedgerCodes[bookingRule.Ledger].Weight == AccountviewledgerAmountWeightCodes.Optional)
@@ -1148,9 +1154,8 @@ namespace AccountancyBookingLibrary.Services.WebService
                 }
                 else
                 {
-                    // Like TRN_QTY, this removal persists for the rest of this instance's
-                    // lifetime.
-                    DJ_Line_DefinitionsFields.Remove("TRN_WGT");
+                    // Like TRN_QTY, a rejected weight is left empty.
+                    row.Values.Add(string.Empty);
                 }
                 table.Rows.Add(row);
                 i++;

@@ -288,13 +288,15 @@ namespace AccountancyBookingLibrary.Services.WebService
         {
             CalvadorResult<JObject> result = new CalvadorResult<JObject>();
             result.Valid = true;
+            string requestPath = path;
             if (!string.IsNullOrEmpty(filter))
             {
-                // The filter is appended to the path as is, so callers must pass an already
-                // escaped expression.
+                // The filter is escaped in the request, so a value with &, #, + or % stays part of
+                // it; messages show it as given.
+                requestPath = path + "?$filter=" + Uri.EscapeDataString(filter);
                 path = path + "?$filter=" + filter;
             }
-            HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, Setting.ApiUrl + path);
+            HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, Setting.ApiUrl + requestPath);
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
             HttpResponseMessage webResponse = await Client.SendAsync(requestMessage);
             string responseString = await webResponse.Content.ReadAsStringAsync();
@@ -302,13 +304,15 @@ namespace AccountancyBookingLibrary.Services.WebService
 
             if (webResponse.StatusCode == HttpStatusCode.OK)
             {
-                // An empty Data array is reported as invalid. GetCustomer and GetSupplier rely on
-                // this to take their "create" branch when no record matches.
+                // An empty Data array is reported as invalid, with the answer kept in Result.
+                // GetCustomer and GetSupplier rely on this to take their "create" branch only when
+                // no record matches, and not when the request failed.
                 JArray data = (JArray)responseJson["Data"];
                 if (data.Count == 0)
                 {
                     result.Valid = false;
                     result.Errors.Add("bij " + path + " niks gevonden");
+                    result.Result = responseJson;
                 }
                 else
                 {
@@ -317,9 +321,9 @@ namespace AccountancyBookingLibrary.Services.WebService
             }
             else
             {
-                // Error details are read from ErrorCode and DeveloperErrorMessage. A response body
-                // that is not a JSON object fails here before any error is recorded.
-                string error = responseJson["ErrorCode"].ToString() + " " + responseJson["DeveloperErrorMessage"].ToString();
+                // Error details are read from ErrorCode and DeveloperErrorMessage; an empty body or
+                // one without them gives an empty detail.
+                string error = responseJson?["ErrorCode"]?.ToString() + " " + responseJson?["DeveloperErrorMessage"]?.ToString();
                 result.Valid = false;
                 result.Errors.Add("Fout opvragen webapi bij " + path);
                 result.Errors.Add(error);
@@ -346,7 +350,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             {
                 // Only 201 Created counts as success; any other status, including 200, is reported
                 // as an error.
-                string error = responseJson["ErrorCode"].ToString() + " " + responseJson["DeveloperErrorMessage"].ToString();
+                string error = responseJson?["ErrorCode"]?.ToString() + " " + responseJson?["DeveloperErrorMessage"]?.ToString();
                 result.Valid = false;
                 result.Errors.Add("Er is iets fout gegaan bij het sturen naar de webapi " + path);
                 result.Errors.Add(error);
@@ -756,6 +760,12 @@ namespace AccountancyBookingLibrary.Services.WebService
                 // Only the first match is used when more than one customer shares the number.
                 result.Result = new Guid(customerResult.Result["Data"][0]["Id"].ToString());
             }
+            else if (customerResult.Result == null)
+            {
+                // The lookup failed, so it is not known whether the customer exists; none is created.
+                result.Valid = false;
+                result.Errors.AddRange(customerResult.Errors);
+            }
             else
             {//niet gevonden dus aanmaken
                 CalvadorResult<Customer> createCustomerResult = await CreateCustomer(relation);
@@ -982,6 +992,12 @@ namespace AccountancyBookingLibrary.Services.WebService
             {//gevonden
                 // Only the first supplier with a matching number is used.
                 result.Result = new Guid(supplierResult.Result["Data"][0]["Id"].ToString());
+            }
+            else if (supplierResult.Result == null)
+            {
+                // The lookup failed, so it is not known whether the supplier exists; none is created.
+                result.Valid = false;
+                result.Errors.AddRange(supplierResult.Errors);
             }
             else
             {//niet gevonden dus aanmaken
