@@ -60,11 +60,13 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
         {
             // Purchase bookings are relative, so they must be flipped
             var flip = -1;
-            // This changes the caller's booking in place, so handling the same booking object
-            // twice flips the sign back.
+            // The caller's total is flipped for the build and flipped back after it, so handling
+            // the same booking object twice gives the same transaction.
+            booking.InvoicePrice = booking.InvoicePrice * flip;
+            XElement transaction = CreateGlTransaction(booking);
             booking.InvoicePrice = booking.InvoicePrice * flip;
 
-            return CreateGlTransaction(booking);
+            return transaction;
         }
 
         protected virtual XElement FileFormatSales(Booking booking)
