@@ -180,9 +180,9 @@ namespace AccountancyBookingLibrary.Services.FileService
                 xDoc.Add(root);
 
 
-                var json = xDoc.ToString();
+                var xml = xDoc.ToString();
 
-                returnValue.Bytes = Encoding.UTF8.GetBytes(json);
+                returnValue.Bytes = Encoding.UTF8.GetBytes(xml);
             }
             catch (Exception e)
             {
@@ -202,10 +202,7 @@ namespace AccountancyBookingLibrary.Services.FileService
             // create relation node
             CreateRelation(booking.Relation);
 
-            XElement bookingTransactionType = null;
-            bookingTransactionType = FileFormatBooking(booking);
-
-            Bookings.Add(bookingTransactionType);
+            Bookings.Add(FileFormatBooking(booking));
 
 
             return Task.FromResult(result);

@@ -34,7 +34,7 @@ namespace AccountancyBookingLibrary.Services.FileService
             returnValue.FileExtension = "xml";
             returnValue.FileName = "Cash";
 
-            System.Text.StringBuilder result = new System.Text.StringBuilder();
+            StringBuilder result = new StringBuilder();
             foreach (var booking in Bookings)
             {
                 // Elements are written one after another, separated by CRLF, with no enclosing

@@ -97,9 +97,7 @@ namespace AccountancyBookingLibrary.Services.FileService
         {
             Result result = new Result();
             result.Valid = true;
-            XElement lines = null;
-            lines = this.FileFormatBooking(booking);
-            this.Bookings.Add(lines);
+            this.Bookings.Add(this.FileFormatBooking(booking));
 
             return Task.FromResult(result);
         }
@@ -128,8 +126,7 @@ namespace AccountancyBookingLibrary.Services.FileService
 
         private static XElement CreateFinReferences(string invoiceNumber)
         {
-            XElement finReferences;
-            finReferences = new XElement("FinReferences");
+            XElement finReferences = new XElement("FinReferences");
             finReferences.Add(new XElement("YourRef", invoiceNumber));
 
             return finReferences;
@@ -137,12 +134,11 @@ namespace AccountancyBookingLibrary.Services.FileService
 
         private static XElement CreateGLAccount(string ledger, string description)
         {
-            XElement finReferences;
-            finReferences = new XElement("GLAccount",
+            XElement glAccount = new XElement("GLAccount",
                 new XAttribute("code", ledger));
-            finReferences.Add(new XElement("Description", description));
+            glAccount.Add(new XElement("Description", description));
 
-            return finReferences;
+            return glAccount;
         }
 
         private static XElement CreateQuantity(decimal amount)
@@ -196,12 +192,11 @@ namespace AccountancyBookingLibrary.Services.FileService
         {
             // Purchase journals are type "I", every other booking type "V".
             var type = this.BookingType == BookingType.Purchase ? "I" : "V";
-            XElement finReferences;
-            finReferences = new XElement("Journal",
+            XElement journal = new XElement("Journal",
                 new XAttribute("code", journalCode),
                 new XAttribute("type", type));
-            finReferences.Add(CreateGLAccount(ledger, description));
-            return finReferences;
+            journal.Add(CreateGLAccount(ledger, description));
+            return journal;
         }
 
         private static XElement CreateDebtor(string relationCode, string relationName)
@@ -249,11 +244,11 @@ namespace AccountancyBookingLibrary.Services.FileService
 
         private XElement CreateGLEntry(Booking booking)
         {
-            XElement Entry = new XElement("GLEntry");
+            XElement entry = new XElement("GLEntry");
             // The journal's GL account is the booking's CustomerCard, while each line uses the
             // rule's own ledger.
             XElement journal = CreateJournal(booking.JournalCode, booking.Description, booking.CustomerCard);
-            Entry.Add(journal);
+            entry.Add(journal);
             // InvoiceDate must have a value; FinYear is taken from the calendar year of the
             // invoice date, not from the period.
             this.Date = CreateDate(booking.InvoiceDate.Value);
@@ -275,13 +270,10 @@ namespace AccountancyBookingLibrary.Services.FileService
             // holding only the journal.
             for (int i = 0; i < booking.BookingRules.Count; i++)
             {
-                decimal bedrag;
-                bedrag = 0;
-
                 this.GlAccount = CreateGLAccount(booking.BookingRules[i].Ledger, booking.Description);
                 // Each rule books its exclusive price plus its VAT, e.g. 100 + 21 gives 121;
                 // Btw.Price must have a value or this throws.
-                bedrag += booking.BookingRules[i].PriceExclusive.Value + booking.BookingRules[i].Btw.Price.Value;
+                decimal bedrag = booking.BookingRules[i].PriceExclusive.Value + booking.BookingRules[i].Btw.Price.Value;
                 this.Amount = CreateAmountWithCheck(bedrag, booking.BookingRules[i].Btw.Code);
                 this.Quantity = CreateQuantity(booking.BookingRules[i].Amount.Value);
                 if (this.ExportByProjectRace)
@@ -289,9 +281,9 @@ namespace AccountancyBookingLibrary.Services.FileService
                     this.Costcenter = CreateCostcenter(booking.BookingRules[i].ProjectCode, booking.BookingRules[i].ProjectDescription);
                 }
 
-                Entry.Add(CreateFinEntryLine(i + 1));
+                entry.Add(CreateFinEntryLine(i + 1));
             }
-            return Entry;
+            return entry;
         }
     }
 }

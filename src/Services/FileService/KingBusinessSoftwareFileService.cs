@@ -67,9 +67,9 @@ namespace AccountancyBookingLibrary.Services.FileService
                 result.FileExtension = "xml";
 
                 XDocument doc = new XDocument();
-                XElement boekingsgang = new XElement("KING_JOURNAAL");
+                XElement root = new XElement("KING_JOURNAAL");
                 XElement boekingsgangen = new XElement("BOEKINGSGANGEN");
-                XElement kingboekingsgang = new XElement("BOEKINGSGANG");
+                XElement boekingsgang = new XElement("BOEKINGSGANG");
                 XElement omschrijving = new XElement("BG_OMSCHRIJVING");
                 XElement definitief = new XElement("BG_DEFINITIEF");
                 XElement journaalposten = new XElement("JOURNAALPOSTEN");
@@ -82,12 +82,12 @@ namespace AccountancyBookingLibrary.Services.FileService
                 // null and the catch marks the result invalid.
                 this.JOURNAALPOST.Add(journaalregels);
                 journaalposten.Add(this.JOURNAALPOST);
-                kingboekingsgang.Add(omschrijving);
-                kingboekingsgang.Add(definitief);
-                kingboekingsgang.Add(journaalposten);
-                boekingsgangen.Add(kingboekingsgang);
-                boekingsgang.Add(boekingsgangen);
-                doc.Add(boekingsgang);
+                boekingsgang.Add(omschrijving);
+                boekingsgang.Add(definitief);
+                boekingsgang.Add(journaalposten);
+                boekingsgangen.Add(boekingsgang);
+                root.Add(boekingsgangen);
+                doc.Add(root);
                 // This file is written without an XML declaration, unlike the relation file.
                 var body = doc.ToString();
                 result.Bytes = Encoding.UTF8.GetBytes(body);
@@ -105,9 +105,7 @@ namespace AccountancyBookingLibrary.Services.FileService
         {
             Result result = new Result();
             result.Valid = true;
-            List<XElement> lines = null;
-            lines = this.FileFormatBooking(booking);
-            this.JournalRegelKoppen.AddRange(lines);
+            this.JournalRegelKoppen.AddRange(this.FileFormatBooking(booking));
 
             return Task.FromResult(result);
         }
@@ -184,8 +182,7 @@ namespace AccountancyBookingLibrary.Services.FileService
 
         private XElement CreateHULPREKENING(Btw btw)
         {
-            XElement hulprekening;
-            hulprekening = new XElement("HULPREKENING");
+            XElement hulprekening = new XElement("HULPREKENING");
             hulprekening.Add(new XElement("HULP_SOORT", "BTW"));
             hulprekening.Add(new XElement("HULP_BTWCODE", btw.Card));
             // The VAT sub-account is on the same side as the rule lines.
@@ -198,8 +195,7 @@ namespace AccountancyBookingLibrary.Services.FileService
 
         private XElement CreateJOURNAALREGEL(BookingRule bookingRule)
         {
-            XElement journaalregel;
-            journaalregel = new XElement("JOURNAALREGEL");
+            XElement journaalregel = new XElement("JOURNAALREGEL");
             journaalregel.Add(CreateJR_REKENINGNUMMER(bookingRule.Ledger));
             journaalregel.Add(CreateJR_BOEKZIJDERegel(base.BookingType));
             journaalregel.Add(this.JR_VALUTACODE);
@@ -222,8 +218,7 @@ namespace AccountancyBookingLibrary.Services.FileService
 
         private XElement CreateJOURNAALREGELKop(Booking booking)
         {
-            XElement journaalregel;
-            journaalregel = new XElement("JOURNAALREGEL");
+            XElement journaalregel = new XElement("JOURNAALREGEL");
             journaalregel.Add(CreateJR_REKENINGNUMMER(booking.Relation.Code));
             journaalregel.Add(CreateJR_BOEKZIJDEKopRegel(base.BookingType));
             journaalregel.Add(this.JR_VALUTACODE);

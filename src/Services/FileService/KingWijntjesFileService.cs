@@ -126,11 +126,7 @@ namespace AccountancyBookingLibrary.Services.FileService
 
             result.Valid = true;
 
-            XElement content = null;
-
-            content = FileFormatBooking(booking);
-
-            JournalRegelKoppen.Add(content);
+            JournalRegelKoppen.Add(FileFormatBooking(booking));
 
             return Task.FromResult(result);
         }
@@ -184,8 +180,8 @@ namespace AccountancyBookingLibrary.Services.FileService
         /// </summary>
         private static XElement CreateJR_FACTUURNUMMER(string invoiceNumber, BookingType type)
         {
-            var tt = type == BookingType.Sales ? "VS" : "S";
-            return new XElement("JR_FACTUURNUMMER", tt + invoiceNumber);
+            var prefix = type == BookingType.Sales ? "VS" : "S";
+            return new XElement("JR_FACTUURNUMMER", prefix + invoiceNumber);
         }
         private static XElement CreateJR_FACTUURDATUM(DateTime invoiceDate)
         {

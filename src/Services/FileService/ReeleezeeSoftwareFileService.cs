@@ -92,8 +92,8 @@ namespace AccountancyBookingLibrary.Services.FileService
 
                 // ToString omits the XML declaration, so the bytes start directly with the root
                 // element.
-                string csv = xDoc.ToString();
-                fileResult.Bytes = Encoding.UTF8.GetBytes(csv);
+                string xml = xDoc.ToString();
+                fileResult.Bytes = Encoding.UTF8.GetBytes(xml);
             }
             catch (Exception)
             {
@@ -118,12 +118,9 @@ namespace AccountancyBookingLibrary.Services.FileService
             Result result = new Result();
             result.Valid = true;
 
-            List<XElement> bookingString = null;
-            bookingString = this.FileFormatBooking(booking);
-
             // Invoices accumulate across calls until CreateFile runs; the list is never cleared,
             // so a second file repeats earlier bookings.
-            this.SalesInvoices.AddRange(bookingString);
+            this.SalesInvoices.AddRange(this.FileFormatBooking(booking));
             return Task.FromResult(result);
         }
 

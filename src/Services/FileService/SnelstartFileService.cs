@@ -305,18 +305,18 @@ namespace AccountancyBookingLibrary.Services.FileService
                 // number joined by a space.
                 content.Add("Relatiecode;Naam;Contactpersoon;Adres;Postcode;Plaats;Telefoon;Fax;Banknummer;Iban;Bic;Email\r\n");
 
-                string r = string.Empty;
+                string relationLine = string.Empty;
 
                 foreach (var relation in relations)
                 {
                     // Fields are not quoted, so a semicolon inside a name or address shifts the
                     // columns.
-                    r = relation.Code + ";" + relation.Name + ";" + ";" + relation.Street + " " + relation.HouseNumber + ";"
+                    relationLine = relation.Code + ";" + relation.Name + ";" + ";" + relation.Street + " " + relation.HouseNumber + ";"
                         + relation.ZipCode + ";" + relation.City + ";";
 
-                    r = r + relation.Telephone + ";" + relation.Fax + ";" + ";" + relation.Iban + ";" + relation.Bic + ";" + relation.Email + ";\r\n";
+                    relationLine = relationLine + relation.Telephone + ";" + relation.Fax + ";" + ";" + relation.Iban + ";" + relation.Bic + ";" + relation.Email + ";\r\n";
 
-                    content.Add(r);
+                    content.Add(relationLine);
                 }
 
                 fileResult.Bytes = Encoding.UTF8.GetBytes(string.Concat(content));

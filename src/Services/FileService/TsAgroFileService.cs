@@ -74,17 +74,17 @@ namespace AccountancyBookingLibrary.Services.FileService
 
             // Rule lines are numbered from 1 after the header's 0, for example 1, 2, 3 for three
             // rules.
-            int ii = 1;
+            int lineNumber = 1;
             foreach (var bookingrule in booking.BookingRules)
             {
-                sb.Append(string.Format("{0},", ii) +
+                sb.Append(string.Format("{0},", lineNumber) +
                     string.Format("\"I\",\"{0}\",\"{1}\",", booking.CustomerCard, this.Period)
                     + this.quotes + ",\"" + booking.BookNumber + "\",\"" + booking.Description + "\"," + string.Format("\"{0:ddMMyy}\",\"{1}\",{2},", booking.InvoiceDate.Value, bookingrule.Ledger, this.quotes)
                     + this.quotes + "," + this.quotes + "," + bookingrule.PriceExclusive.Value.ToString().Replace(",", ".") + "," + this.quotes + "," + this.quotes + ",0,"
                     + this.quotes + ",0," + this.quotes + "," + this.quotes + ",\"" + bookingrule.Btw?.Card + "\"," + (bookingrule.Btw?.Price ?? 0).ToString().Replace(",", ".") + "," + this.quotes +
                     "," + this.quotes + "," + this.quotes + ",0," + this.quotes + "," + this.quotes + "," + bookingrule.Amount.Value.ToString().Replace(",", ".") + "," + this.quotes + "," + this.quotes +
                     "," + this.quotes + "," + this.quotes + ",0,0,0,0," + this.quotes + "," + this.quotes + "," + this.quotes + "," + this.quotes + "\r\n");
-                ii++;
+                lineNumber++;
             }
 
             return sb.ToString();
@@ -111,17 +111,17 @@ namespace AccountancyBookingLibrary.Services.FileService
                  "," + this.quotes + ",0," + this.quotes + "," + this.quotes + "," + this.quotes + "," + this.quotes + ",0,0,0,0," + this.quotes + "," + this.quotes + "," + this.quotes +
                  "," + this.quotes + "\r\n");
 
-            int ii = 1;
+            int lineNumber = 1;
             foreach (var bookingrule in booking.BookingRules)
             {
-                sb.Append(string.Format("{0},", ii) +
+                sb.Append(string.Format("{0},", lineNumber) +
                     string.Format("\"V\",\"{0}\",\"{1}\",", booking.CustomerCard, this.Period)
                     + this.quotes + ",\"" + booking.BookNumber + "\",\"" + booking.Description + "\"," + string.Format("\"{0:ddMMyy}\",\"{1}\",{2},", booking.InvoiceDate.Value, bookingrule.Ledger, this.quotes)
                     + this.quotes + "," + this.quotes + "," + bookingrule.PriceExclusive.Value.ToString().Replace(",", ".") + "," + this.quotes + "," + this.quotes + ",0,"
                     + this.quotes + ",0," + this.quotes + "," + this.quotes + ",\"" + bookingrule.Btw?.Card + "\"," + (bookingrule.Btw?.Price ?? 0).ToString().Replace(",", ".") + "," + this.quotes +
                     "," + this.quotes + "," + this.quotes + ",0," + this.quotes + "," + this.quotes + "," + bookingrule.Amount.Value.ToString().Replace(",", ".") + "," + this.quotes + "," + this.quotes +
                     "," + this.quotes + "," + this.quotes + ",0,0,0,0," + this.quotes + "," + this.quotes + "," + this.quotes + "," + this.quotes + "\r\n");
-                ii++;
+                lineNumber++;
             }
 
             return sb.ToString();
@@ -228,21 +228,21 @@ namespace AccountancyBookingLibrary.Services.FileService
 
             try
             {
-                string r = string.Empty;
+                string relationLine = string.Empty;
 
                 foreach (var relation in relations)
                 {
                     // Relation values go inside double quotes unescaped, so a quote in a name
                     // breaks the field layout.
-                    r = "\"" + relation.Code + "\",\"" + relation.Name + "\",\"" + relation.Street + " " + relation.HouseNumber + "\",\"\",\"" + relation.ZipCode + "\",\"" + relation.City + "\",\"\",\"" + relation.SearchCode + "\",\"\",";
+                    relationLine = "\"" + relation.Code + "\",\"" + relation.Name + "\",\"" + relation.Street + " " + relation.HouseNumber + "\",\"\",\"" + relation.ZipCode + "\",\"" + relation.City + "\",\"\",\"" + relation.SearchCode + "\",\"\",";
 
-                    r = r + "\"" + relation.Telephone + "\",\"" + relation.Fax + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"" + relation.Iban + "\",\"" + relation.Bic + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\"";
+                    relationLine = relationLine + "\"" + relation.Telephone + "\",\"" + relation.Fax + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"" + relation.Iban + "\",\"" + relation.Bic + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\"";
 
                     // The field positions are fixed, so inserting or removing a comma moves every
                     // later value, the email and VAT number included.
-                    r = r + ",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\",\"" + relation.Email + "\",\"\",,,,,,,,,,\"\",\"" + relation.VatNumber + "\",\"\",\"\"\r\n";
+                    relationLine = relationLine + ",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\",\"" + relation.Email + "\",\"\",,,,,,,,,,\"\",\"" + relation.VatNumber + "\",\"\",\"\"\r\n";
 
-                    content.Add(r);
+                    content.Add(relationLine);
                 }
 
                 fileResult.Bytes = Encoding.UTF8.GetBytes(string.Concat(content));

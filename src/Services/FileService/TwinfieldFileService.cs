@@ -156,10 +156,7 @@ namespace AccountancyBookingLibrary.Services.FileService
 		{
 			var result = new Result { Valid = true };
 
-			var csvNode = string.Empty;
-			csvNode = CreateBooking(booking);
-
-			Bookings.Add(csvNode);
+			Bookings.Add(CreateBooking(booking));
 
 			return Task.FromResult(result);
 		}
@@ -205,33 +202,33 @@ namespace AccountancyBookingLibrary.Services.FileService
 
 			try
 			{
-				var header1 = string.Empty;
+				var customer = string.Empty;
 				// Sales relation lines get one extra empty field after the name, so column
 				// positions differ between sales and purchase files.
-				var soortCrediteur1 = BookingType == BookingType.Sales ? "," : string.Empty;
+				var soortCrediteur = BookingType == BookingType.Sales ? "," : string.Empty;
 				// Trailing fields, where the value 30 and FALSE fall at a different position for
 				// sales than for purchases.
-				var eLeveranciers1 = BookingType == BookingType.Sales 
+				var eLeveranciers = BookingType == BookingType.Sales 
 					? ",,,,,,,30,FALSE,,FALSE,,,,,,,,,,,"
 					: ",,,,,,,,,,,,,,,,,,,30,FALSE,,,,,,";
 
 				foreach (var relation in relations)
 				{
 					// A value holding a comma or a quote is quoted, so it stays in its own column.
-					header1 = "" + CsvField(relation.Code) + ","
+					customer = "" + CsvField(relation.Code) + ","
 								 + CsvField(relation.Name) + ","
-								 + soortCrediteur1 + "TRUE,invoice,,"
+								 + soortCrediteur + "TRUE,invoice,,"
 								 + CsvField(relation.Street + " " + relation.HouseNumber) + ","
 								 + ",";
-					header1 += CsvField(relation.ZipCode) + ","
+					customer += CsvField(relation.ZipCode) + ","
 								  + CsvField(relation.City) + ","
 								  + CsvField(relation.Country) + ",";
-					header1 += CsvField(relation.Telephone) + ","
+					customer += CsvField(relation.Telephone) + ","
 								  + CsvField(relation.Fax) + ","
 								  + CsvField(relation.VatNumber);
-					header1 += eLeveranciers1 + "\r\n";
+					customer += eLeveranciers + "\r\n";
 
-					customers.Add(header1);
+					customers.Add(customer);
 				}
 
 				csvResult.Bytes = Encoding.UTF8.GetBytes(string.Join(string.Empty, customers));

@@ -50,26 +50,26 @@ namespace AccountancyBookingLibrary.Services.FileService
 			var bookings = new List<XElement>();
 			foreach (var bookingRule in booking.BookingRules)
 			{
-				var booker = new XElement("transact");
-				booker.Add(new XElement("dj_code", booking.CustomerCard));
+				var transact = new XElement("transact");
+				transact.Add(new XElement("dj_code", booking.CustomerCard));
 				// Uses the period set at the time of the booking, not at the time the file is
 				// written.
-				booker.Add(new XElement("period", Period));
-				booker.Add(new XElement("hdr_desc", booking.Description));
-				booker.Add(new XElement("sub_nr", booking.Relation.Code));
-				booker.Add(new XElement("inv_date", string.Format("{0:yyyy-MM-dd}", booking.TransactionDate)));
-				booker.Add(new XElement("inv_nr", booking.InvoiceNumber));
-				booker.Add(new XElement("acct_nr", bookingRule.Ledger));
-				booker.Add(new XElement("trn_desc", booking.Description));
+				transact.Add(new XElement("period", Period));
+				transact.Add(new XElement("hdr_desc", booking.Description));
+				transact.Add(new XElement("sub_nr", booking.Relation.Code));
+				transact.Add(new XElement("inv_date", string.Format("{0:yyyy-MM-dd}", booking.TransactionDate)));
+				transact.Add(new XElement("inv_nr", booking.InvoiceNumber));
+				transact.Add(new XElement("acct_nr", bookingRule.Ledger));
+				transact.Add(new XElement("trn_desc", booking.Description));
 				// Each rule element carries the rule's own amount excluding VAT; the VAT goes in
 				// vat_amt.
-				booker.Add(new XElement("amount", bookingRule.PriceExclusive));
-				booker.Add(new XElement("vat_code", bookingRule.Btw.Card));
-				booker.Add(new XElement("vat_amt", bookingRule.Btw.Price));
-				booker.Add(new XElement("cost_code"));
-				booker.Add(new XElement("pc_code"));
+				transact.Add(new XElement("amount", bookingRule.PriceExclusive));
+				transact.Add(new XElement("vat_code", bookingRule.Btw.Card));
+				transact.Add(new XElement("vat_amt", bookingRule.Btw.Price));
+				transact.Add(new XElement("cost_code"));
+				transact.Add(new XElement("pc_code"));
 
-				bookings.Add(booker);
+				bookings.Add(transact);
 			}
 
 			return bookings;
@@ -164,20 +164,20 @@ namespace AccountancyBookingLibrary.Services.FileService
 
 			try
 			{
-				var header1 = string.Empty;
+				var customer = string.Empty;
 
 				foreach (var relation in relations)
 				{
 					// Every field is quoted except a few placeholder positions, and the column
 					// order is fixed, so new fields must go at their exact place.
-					header1 = "\"" + relation.Code + "\","
+					customer = "\"" + relation.Code + "\","
 								 + "\"" + relation.Name + "\","
 								 + "\"" + relation.Street + " " + relation.HouseNumber + "\",\"\","
 								 + "\"" + relation.ZipCode + "\",\"" + relation.City + "\",\"\",\"" + relation.SearchCode + "\",\"\",";
-					header1 += "\"" + relation.Telephone + "\",\"" + relation.Fax + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"" + relation.Iban + "\",\"" + relation.Bic + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\"";
-					header1 += ",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\",\"" + relation.Email + "\",\"\",,,,,,,,,,\"\",\"" + relation.VatNumber + "\",\"\",\"\"\r\n";
+					customer += "\"" + relation.Telephone + "\",\"" + relation.Fax + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"" + relation.Iban + "\",\"" + relation.Bic + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\"";
+					customer += ",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\",\"" + relation.Email + "\",\"\",,,,,,,,,,\"\",\"" + relation.VatNumber + "\",\"\",\"\"\r\n";
 
-					customers.Add(header1);
+					customers.Add(customer);
 				}
 
 				csvResult.Bytes = Encoding.UTF8.GetBytes(string.Join(string.Empty, customers));

@@ -282,20 +282,20 @@ namespace AccountancyBookingLibrary.Services.FileService.Exact
 
 			try
 			{
-				var header1 = string.Empty;
+				var customer = string.Empty;
 
 				foreach (var relation in relations)
 				{
 					// Same fixed quoted layout as the Yob relation file; field positions must not
 					// move.
-					header1 = "\"" + relation.Code + "\","
+					customer = "\"" + relation.Code + "\","
 								 + "\"" + relation.Name + "\","
 								 + "\"" + relation.Street + " " + relation.HouseNumber + "\",\"\","
 								 + "\"" + relation.ZipCode + "\",\"" + relation.City + "\",\"\",\"" + relation.SearchCode + "\",\"\",";
-					header1 += "\"" + relation.Telephone + "\",\"" + relation.Fax + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"" + relation.Iban + "\",\"" + relation.Bic + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\"";
-					header1 += ",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\",\"" + relation.Email + "\",\"\",,,,,,,,,,\"\",\"" + relation.VatNumber + "\",\"\",\"\"\r\n";
+					customer += "\"" + relation.Telephone + "\",\"" + relation.Fax + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"" + relation.Iban + "\",\"" + relation.Bic + "\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\"";
+					customer += ",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",,\"\",\"" + relation.Email + "\",\"\",,,,,,,,,,\"\",\"" + relation.VatNumber + "\",\"\",\"\"\r\n";
 
-					customers.Add(header1);
+					customers.Add(customer);
 				}
 
 				csvResult.Bytes = Encoding.UTF8.GetBytes(string.Join(string.Empty, customers));

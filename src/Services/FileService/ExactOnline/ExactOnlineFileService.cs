@@ -2,6 +2,7 @@ using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Interfaces;
 using AccountancyBookingLibrary.Services.Configuration;
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 
@@ -20,7 +21,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
         protected XElement FinPeriod { get; set; }
         protected XElement Description { get; set; }
         protected int? Period;
-        protected System.Collections.Generic.List<XElement> GLTransactions = new System.Collections.Generic.List<XElement>();
+        protected List<XElement> GLTransactions = new List<XElement>();
 
         /// <summary>
         /// This constructor always switches VAT lines on; only ExportByProjectRace comes from the
@@ -172,10 +173,8 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
 
         protected static XElement CreateFinYear(int year)
         {
-
-            var FinYear = new XElement("FinYear",
+            return new XElement("FinYear",
                new XAttribute("number", year));
-            return FinYear;
         }
 
         /// <summary>
@@ -184,15 +183,15 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
         /// </summary>
         protected static XElement CreateFinPeriod(int? period)
         {
-            var FinPeriod = new XElement("FinPeriod",
+            var finPeriod = new XElement("FinPeriod",
                new XAttribute("number", period));
 
             // new DateTime() is 0001-01-01, so both DateStart and DateEnd carry that date.
-            var NotDefined = string.Format("{0:yyyy-MM-dd}", new DateTime());
-            FinPeriod.Add(new XElement("DateStart", NotDefined));
-            FinPeriod.Add(new XElement("DateEnd", NotDefined));
+            var notDefined = string.Format("{0:yyyy-MM-dd}", new DateTime());
+            finPeriod.Add(new XElement("DateStart", notDefined));
+            finPeriod.Add(new XElement("DateEnd", notDefined));
 
-            return FinPeriod;
+            return finPeriod;
         }
 
         protected static XElement CreateAccount(Relation relation)
@@ -362,7 +361,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
             // For sales, rule amounts and VAT amounts are negated in place on the booking's own
             // objects. For purchases, the invoice total was negated instead, in
             // FileFormatPurchase.
-            var requestedPrice = -1;
+            var flip = -1;
             var gltransaction = new XElement("GLTransaction",
                   new XAttribute("entry", booking.InvoiceNumber));
 
@@ -387,12 +386,12 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
             // VAT totals are grouped by Btw.Card. A copy of the first rule of each group is stored
             // as the group total and then added to, so the caller's rules keep their own amounts.
             // For example, rules of 100 and 50 on one card give a total of 150.
-            System.Collections.Generic.Dictionary<string, BookingRule> bookingBTW = new System.Collections.Generic.Dictionary<string, BookingRule>();
+            Dictionary<string, BookingRule> bookingBTW = new Dictionary<string, BookingRule>();
             foreach (var bookingRule in booking.BookingRules)
             {
                 if (this.BookingType == BookingType.Sales)
                 {
-                    bookingRule.PriceExclusive = bookingRule.PriceExclusive * requestedPrice;
+                    bookingRule.PriceExclusive = bookingRule.PriceExclusive * flip;
                 }
                 var gltransactionlineNew = CreateGlTransactionLineBookingRule(bookingRule, countLine);
                 // A rule without Btw still gets its line, without a VAT code.
@@ -400,7 +399,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
                 {
                     if (this.BookingType == BookingType.Sales)
                     {
-                        bookingRule.Btw.Price = bookingRule.Btw.Price * requestedPrice;
+                        bookingRule.Btw.Price = bookingRule.Btw.Price * flip;
                     }
                     if (bookingBTW.ContainsKey(bookingRule.Btw.Card))
                     {
@@ -422,8 +421,7 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
             {
                 foreach (var item in bookingBTW)
                 {
-                    var xelemnt = CreateGlTransactionLineBTW(item.Value);
-                    gltransaction.Add(xelemnt);
+                    gltransaction.Add(CreateGlTransactionLineBTW(item.Value));
                 }
             }
 

@@ -22,14 +22,14 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
         /// </summary>
         protected override XElement FileFormatPurchase(Booking booking)
         {
-            int id = -1; //purchase require negative prices
+            int flip = -1; //purchase require negative prices
 
             // The caller's total is flipped for the build and flipped back after it, so exporting
             // the booking again gives the same file. A null InvoicePrice stays null here and fails
             // later at .Value in line 0.
-            booking.InvoicePrice = booking.InvoicePrice * id;
+            booking.InvoicePrice = booking.InvoicePrice * flip;
             XElement transaction = CreateGlTransactionMDL(booking);
-            booking.InvoicePrice = booking.InvoicePrice * id;
+            booking.InvoicePrice = booking.InvoicePrice * flip;
 
             return transaction;
         }
@@ -40,15 +40,15 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
         /// </summary>
         protected override XElement FileFormatSales(Booking booking)
         {
-            int id = -1; //sales require positive prices
+            int flip = -1; //sales require positive prices
 
             foreach (BookingRule bookingRule in booking.BookingRules)
             {
-                bookingRule.PriceExclusive = bookingRule.PriceExclusive * id;
+                bookingRule.PriceExclusive = bookingRule.PriceExclusive * flip;
 
                 // A rule without Btw has no VAT to flip.
                 if (bookingRule.Btw != null)
-                    bookingRule.Btw.Price = bookingRule.Btw.Price * id;
+                    bookingRule.Btw.Price = bookingRule.Btw.Price * flip;
             }
 
             return CreateGlTransactionMDL(booking);
