@@ -43,12 +43,12 @@ namespace AccountancyBookingLibrary.Utilities
         {
             // Text is encoded as UTF-8, so FromBase64 must decode with UTF-8 as well to get the
             // same string back. A null text throws here.
-            byte[] textAsBytes = System.Text.Encoding.UTF8.GetBytes(text);
+            byte[] textAsBytes = Encoding.UTF8.GetBytes(text);
             return Convert.ToBase64String(textAsBytes);
         }
 
         /// <summary>
-        /// convert bade64 string to natuluir string
+        /// convert base64 string to natural string
         /// </summary>
         /// <param name="text">base 64 string</param>
         /// <returns>natural string</returns>
@@ -126,13 +126,11 @@ namespace AccountancyBookingLibrary.Utilities
         {
             // Null and empty values give null rather than an empty element, so the result can be
             // added to an XElement and simply be skipped.
-            XElement xElement = null;
-
             if (!string.IsNullOrEmpty(value))
             {
                 return new XElement(elementName, value);
             }            
-            return xElement;
+            return null;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Utilities;
+using System.Collections.Generic;
 using System.Xml.Linq;
 
 namespace AccountancyBookingLibrary.Services.Shared.Cash
@@ -27,13 +28,13 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
             // The header amount keeps its sign for sales and is negated for purchases, while the
             // rule and VAT lines below are negated only for sales. Header and lines therefore
             // carry opposite signs in both cases.
-            int value = bookingType == BookingType.Sales ? 1 : -1;
+            int sign = bookingType == BookingType.Sales ? 1 : -1;
             r301.Add(new XElement("F101", booking.Relation.Code.SetMaxLenght(6)));
             r301.Add(new XElement("F201", booking.CustomerCard.SetMaxLenght(6)));
             r301.Add(new XElement("F302", string.Format("{0:yyMMdd}", booking.InvoiceDate)));
             // Search code plus transaction date, e.g. "ABC 05-03-2024", cut to 25 characters.
             r301.Add(new XElement("F306", string.Format("{0} {1:dd-MM-yyyy}", booking.Relation.SearchCode, booking.TransactionDate).SetMaxLenght(25)));
-            r301.Add(new XElement("F307", string.Format("{0:0.00}", booking.InvoicePrice * value)));
+            r301.Add(new XElement("F307", string.Format("{0:0.00}", booking.InvoicePrice * sign)));
             // The invoice number goes in twice: cut to 6 characters here and to 16 in F477.
             r301.Add(new XElement("F309", booking.InvoiceNumber.SetMaxLenght(6)));
             r301.Add(new XElement("F901", booking.JournalCode.SetMaxLenght(6)));
@@ -42,10 +43,10 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
 
             // Collects VAT per VAT card. The value is a copy of the first booking rule seen for that
             // card, and later rules with the same card add their amounts into it.
-            System.Collections.Generic.Dictionary<string, BookingRule> bookingRules = new System.Collections.Generic.Dictionary<string, BookingRule>();
+            Dictionary<string, BookingRule> bookingRules = new Dictionary<string, BookingRule>();
             foreach (BookingRule bookingRule in booking.BookingRules)
             {
-                System.Collections.Generic.List<XElement> data = new System.Collections.Generic.List<XElement>();
+                List<XElement> data = new List<XElement>();
 
                 // Rule lines use the element name R301, the same as the header.
                 XElement r302 = new XElement("R301");
@@ -64,8 +65,8 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
                     // own amounts.
                     if (bookingRules.ContainsKey(bookingRule.Btw.Card))
                     {
-                        var test = bookingRules[bookingRule.Btw.Card].Btw;
-                        test.Price += bookingRule.Btw.Price;
+                        var btw = bookingRules[bookingRule.Btw.Card].Btw;
+                        btw.Price += bookingRule.Btw.Price;
 
                         bookingRules[bookingRule.Btw.Card].PriceExclusive += bookingRule.PriceExclusive;
                     }
@@ -95,10 +96,10 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
 
             // One VAT line per card. F305 holds the summed net amount and F307 the summed VAT,
             // both negated for sales.
-            foreach (System.Collections.Generic.KeyValuePair<string, BookingRule> keyValuePair in bookingRules)
+            foreach (KeyValuePair<string, BookingRule> keyValuePair in bookingRules)
             {
                 XElement r302 = new XElement("R301");
-                System.Collections.Generic.List<XElement> data = new System.Collections.Generic.List<XElement>();
+                List<XElement> data = new List<XElement>();
 
                 XElement f201 = new XElement("F201", keyValuePair.Key.SetMaxLenght(6));
                 data.Add(f201);

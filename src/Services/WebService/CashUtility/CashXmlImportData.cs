@@ -1,6 +1,7 @@
 using AccountancyBookingLibrary.Entities;
 using AccountancyBookingLibrary.Services.Shared.Cash;
 using AccountancyBookingLibrary.Utilities;
+using System.Collections.Generic;
 using System.Xml.Linq;
 
 namespace AccountancyBookingLibrary.Services.WebService.CashUtility
@@ -23,7 +24,7 @@ namespace AccountancyBookingLibrary.Services.WebService.CashUtility
 
             // Create Relation
             XElement r101 = new XElement("R101");
-            var data = new System.Collections.Generic.List<XElement>();
+            var data = new List<XElement>();
 
             XElement f350 = new XElement("F0350", relation.Bic.ToUpper());
             // Zip code and city share one field, so the 35-character limit applies to the combined
