@@ -5,6 +5,7 @@ using AccountancyBookingLibrary.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -90,7 +91,7 @@ namespace AccountancyBookingLibrary.Services.WebService
 
 
         private readonly Dictionary<string, AccountViewJournal> CheckedJournalCodes = new Dictionary<string, AccountViewJournal>();
-        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, AccountViewLedger> CheckedLedgerCodes = new System.Collections.Concurrent.ConcurrentDictionary<string, AccountViewLedger>();
+        private readonly ConcurrentDictionary<string, AccountViewLedger> CheckedLedgerCodes = new ConcurrentDictionary<string, AccountViewLedger>();
         private readonly Dictionary<string, bool> CheckedVatCodes = new Dictionary<string, bool>();
         private readonly List<string> CheckedCustomers = new List<string>();
 
@@ -961,7 +962,7 @@ namespace AccountancyBookingLibrary.Services.WebService
 
             // An attachment adds a USR_LINK definition and data table, always in the same position
             // after DJ_LINE, so definitions and data stay paired.
-            bool attachement = booking.Attachment != null ? true : false;
+            bool attachement = booking.Attachment != null;
 
             AccountviewObject accountviewObject = new AccountviewObject
             {
@@ -1135,7 +1136,7 @@ namespace AccountancyBookingLibrary.Services.WebService
                 }
                 
                 // ledger controle
-                if ((Int32)CheckedLedgerCodes[bookingRule.Ledger].Amount == 0 ||
+                if (CheckedLedgerCodes[bookingRule.Ledger].Amount == AccountviewledgerAmountWeightCodes.Required ||
                     CheckedLedgerCodes[bookingRule.Ledger].Amount == AccountviewledgerAmountWeightCodes.Optional)
                 {
                     row.Values.Add(bookingRule.Amount.ConvertToDotNumber());
@@ -1148,7 +1149,7 @@ namespace AccountancyBookingLibrary.Services.WebService
                     row.Values.Add(string.Empty);
                 }
 
-                if ((Int32)CheckedLedgerCodes[bookingRule.Ledger].Weight == 0 || CheckedLedgerCodes[bookingRule.Ledger].Weight == AccountviewledgerAmountWeightCodes.Optional)
+                if (CheckedLedgerCodes[bookingRule.Ledger].Weight == AccountviewledgerAmountWeightCodes.Required || CheckedLedgerCodes[bookingRule.Ledger].Weight == AccountviewledgerAmountWeightCodes.Optional)
                 {
                     row.Values.Add(bookingRule.Weight.ConvertToDotNumber());
                 }

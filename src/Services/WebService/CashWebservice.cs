@@ -199,8 +199,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             {
                 XmlDocument XMLdoc = new XmlDocument();
                 byte[] data = Convert.FromBase64String(result.exportResult);
-                string decodedString = Encoding.UTF8.GetString(data);
-                string EditResponse = decodedString;
+                string EditResponse = Encoding.UTF8.GetString(data);
                 // The decoded export starts with a plain-text content-type line in front of the
                 // XML declaration. LoadXml would reject that prefix, so it is stripped first. The
                 // match is exact, so a change in spacing or case would leave it in place.

@@ -5,6 +5,7 @@ using AccountancyBookingLibrary.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
@@ -33,7 +34,7 @@ namespace AccountancyBookingLibrary.Services.WebService
         /// built.
         /// </summary>
         private readonly Dictionary<string, Guid> CheckedJournalCodes = new Dictionary<string, Guid>();
-        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Guid> CheckedLedgerCodes = new System.Collections.Concurrent.ConcurrentDictionary<string, Guid>();
+        private readonly ConcurrentDictionary<string, Guid> CheckedLedgerCodes = new ConcurrentDictionary<string, Guid>();
         private readonly Dictionary<string, Guid> CheckedVatCodes = new Dictionary<string, Guid>();
         private readonly Dictionary<string, Guid> CheckedContacts = new Dictionary<string, Guid>();
 
@@ -127,7 +128,7 @@ namespace AccountancyBookingLibrary.Services.WebService
 
             // Token refreshes and code exchanges both go to this endpoint, with form-encoded
             // bodies.
-            var msg = new System.Net.Http.HttpRequestMessage(HttpMethod.Post, Urls.ApiUrl + "/" + Api + "/oauth2/token");
+            var msg = new HttpRequestMessage(HttpMethod.Post, Urls.ApiUrl + "/" + Api + "/oauth2/token");
             msg.Content = content;
             var response = await Client.SendAsync(msg);
             if (response.StatusCode == HttpStatusCode.OK)
@@ -167,7 +168,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             var result = new CalvadorResult<string>();
             result.Valid = true;
 
-            var requestMessage = new System.Net.Http.HttpRequestMessage(HttpMethod.Post, Urls.ApiUrl + "/" + Api + "/oauth2/token");
+            var requestMessage = new HttpRequestMessage(HttpMethod.Post, Urls.ApiUrl + "/" + Api + "/oauth2/token");
 
             var values = new Dictionary<string, string>
             {
@@ -533,7 +534,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             var filterValue = Uri.EscapeDataString((FillLengthWithSpaces(requestMessage.FilterField, requestMessage.FieldLength) ?? string.Empty).Replace("'", "''"));
             var uri = string.Format("{0}/{1}/{2}/{3}/{4}/{5}?$filter={6} eq'{7}'&$select={8}", Urls.ApiUrl, Api, Apiversion, Division, requestMessage.Service, requestMessage.Endpoint, requestMessage.WhereField, filterValue, requestMessage.SelectField);
 
-            var httpRequestMessage = new System.Net.Http.HttpRequestMessage(HttpMethod.Get, uri);
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, uri);
             httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
             var webResponse = await Client.SendAsync(httpRequestMessage);
             if (webResponse.StatusCode == HttpStatusCode.OK)
@@ -558,14 +559,14 @@ namespace AccountancyBookingLibrary.Services.WebService
 
                 // local-name() matches every element named "id" in any namespace, so the
                 // registered prefixes play no part in this query.
-                var divisionNode = root.SelectNodes("//*[local-name()='id']", xmlnsManager); // focus at node with '<id'
+                var idNodes = root.SelectNodes("//*[local-name()='id']", xmlnsManager); // focus at node with '<id'
 
                 // In the Atom feed that the query returns, the feed's own id comes first. The
                 // first matching entry's id is therefore at index 1, and any later matches are
                 // ignored. A count of 0 or 1 means no entry matched the filter.
-                if (divisionNode.Count > 1)
+                if (idNodes.Count > 1)
                 {
-                    var id = divisionNode[1].InnerText;
+                    var id = idNodes[1].InnerText;
                     // The entry id ends in a key such as Accounts(guid'...'). Adding 5 skips the
                     // five characters of "guid'", and the search for "')" finds the closing quote.
                     // For example, "...(guid'ab12')" yields "ab12".
@@ -634,12 +635,12 @@ namespace AccountancyBookingLibrary.Services.WebService
                 xmlnsManager.AddNamespace("base", string.Format("https://start.exactonline.nl/api/v1/{0}/{1}/", Division, postMessage.Service));
                 xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata");
                 xmlnsManager.AddNamespace("d", "http://schemas.microsoft.com/ado/2007/08/dataservices");
-                var divisionNode = root.SelectNodes("//*[local-name()='id']", xmlnsManager); // focus at node with '<id'
+                var idNodes = root.SelectNodes("//*[local-name()='id']", xmlnsManager); // focus at node with '<id'
                 // A successful POST answers with the single created entry, so exactly one id
                 // element is expected. Any other count is reported as a failure.
-                if (divisionNode.Count == 1)
+                if (idNodes.Count == 1)
                 {
-                    var id = divisionNode[0].InnerText;
+                    var id = idNodes[0].InnerText;
                     var start = id.IndexOf("guid") + 5;
                     var end = id.IndexOf("')");
                     var guid = id.Substring(start, end - start);

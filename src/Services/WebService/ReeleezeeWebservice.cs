@@ -46,7 +46,7 @@ namespace AccountancyBookingLibrary.Services.WebService {
             // An https endpoint uses transport security, a plain http one (a local stand-in) none.
             // The client is created once and shared by every import this service makes.
             string url = System.Configuration.ConfigurationManager.AppSettings["ReeleezeeUrl"] ?? "https://portal.reeleezee.nl/ezVersionService/externalServices/TaxonomyService/TaxonomyWebService.asmx";
-            System.ServiceModel.Channels.Binding binding = url.StartsWith("https") ? new BasicHttpsBinding(BasicHttpsSecurityMode.Transport) : (System.ServiceModel.Channels.Binding)new BasicHttpBinding(BasicHttpSecurityMode.None);
+            System.ServiceModel.Channels.Binding binding = url.StartsWith("https") ? new BasicHttpsBinding(BasicHttpsSecurityMode.Transport) : new BasicHttpBinding(BasicHttpSecurityMode.None);
             EndpointAddress endpoint = new EndpointAddress(url);
             ReeleezeeSoapClient = new TaxonomyWebServiceSoapClient(binding, endpoint);
 
@@ -137,7 +137,7 @@ namespace AccountancyBookingLibrary.Services.WebService {
             // with the configured credentials. The final argument is passed as false.
             var resultImport = await ReeleezeeSoapClient.ImportAsync(Config.UserName, Config.Password, Encoding.UTF8.GetBytes(importDocument.OuterXml), false);
 
-            XmlDocument resultdoc = new System.Xml.XmlDocument();
+            XmlDocument resultdoc = new XmlDocument();
             // The service returns the result XML as bytes, so it is loaded from a stream and then
             // parsed again as an XElement for the LINQ queries.
             using (System.IO.MemoryStream ms = new System.IO.MemoryStream(resultImport.ImportResult)) {
@@ -170,19 +170,19 @@ namespace AccountancyBookingLibrary.Services.WebService {
             XElement root = new XElement("Reeleezee");
             root.Add(new XAttribute("xmlns", "https://portal.reeleezee.nl/taxonomy/1.27"));
 
-            XElement import1 = new XElement("Import");
+            XElement importElement = new XElement("Import");
             // Values are neither ignored nor trimmed automatically, but the service may truncate
             // values that are too long rather than reject them.
-            import1.Add(new XAttribute("AutoIgnoreEnabled", "false"));
-            import1.Add(new XAttribute("AutoTrimEnabled", "false"));
-            import1.Add(new XAttribute("AutoTruncateEnabled", "true"));
+            importElement.Add(new XAttribute("AutoIgnoreEnabled", "false"));
+            importElement.Add(new XAttribute("AutoTrimEnabled", "false"));
+            importElement.Add(new XAttribute("AutoTruncateEnabled", "true"));
             // Relations are imported with "Reactivate", so an existing or inactive customer or
             // vendor can be reused. Invoices use "Reject" so that a conflicting invoice is not
             // imported.
-            import1.Add(new XAttribute("RecoveryHandling", recoveryHandling));
-            import1.Add(toImport);
+            importElement.Add(new XAttribute("RecoveryHandling", recoveryHandling));
+            importElement.Add(toImport);
 
-            root.Add(import1);
+            root.Add(importElement);
 
             import.Add(root);
 
@@ -336,10 +336,10 @@ namespace AccountancyBookingLibrary.Services.WebService {
         }
 
         private static XElement GenerateVendor(Relation relation) {
-            XElement CustomerList = new XElement("VendorList");
+            XElement VendorList = new XElement("VendorList");
 
 
-            XElement Customer = new XElement("Vendor");
+            XElement Vendor = new XElement("Vendor");
             
 
             List<XElement> Companydata = new List<XElement>();
@@ -354,7 +354,7 @@ namespace AccountancyBookingLibrary.Services.WebService {
             Companydata.Add(relation.Kvk.ConvertToXelement("ChamberOfCommerceNumber"));
             foreach (var company in Companydata) {
                 if (company != null) {
-                    Customer.Add(company);
+                    Vendor.Add(company);
                 }
             }
 
@@ -375,11 +375,11 @@ namespace AccountancyBookingLibrary.Services.WebService {
             if (Address.HasElements) {
                 XElement AddressList = new XElement("AddressList");
                 AddressList.Add(Address);
-                Customer.Add(AddressList);
+                Vendor.Add(AddressList);
             }
-            CustomerList.Add(Customer);
+            VendorList.Add(Vendor);
 
-            return CustomerList;
+            return VendorList;
         }
 
         /// <summary>

@@ -23,9 +23,9 @@ namespace AccountancyBookingLibrary.Services.WebService
         /// </summary>
         private readonly Dictionary<string, Guid> _validLedgercode;
         /// <summary>
-        /// Maps country codes to service ids. It is filled once by GetLanguagesAsync.
+        /// Maps country codes to service ids. It is filled once by GetCountriesAsync.
         /// </summary>
-        private readonly Dictionary<string, Guid> _languageCodes;
+        private readonly Dictionary<string, Guid> _countryCodes;
         /// <summary>
         /// Id of the customer or supplier for the booking in progress. It is set by Check and read
         /// by the booking builders, so only one booking per instance should be handled at a time.
@@ -39,7 +39,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             var config = new Config(_subscriptionKey, koppelsleutel);
             _snelstartClient = new B2BClient(config);
             _validLedgercode = new Dictionary<string, Guid>();
-            _languageCodes = new Dictionary<string, Guid>();
+            _countryCodes = new Dictionary<string, Guid>();
         }
 
 
@@ -423,8 +423,8 @@ namespace AccountancyBookingLibrary.Services.WebService
         {
             CalvadorResult<Guid> response = new CalvadorResult<Guid>() { Valid = true };
             RelatieModel relatieModel = CreateCustomer(relation);
-            if (_languageCodes.ContainsKey(relation.Country.ToUpper()))
-                relatieModel.VestigingsAdres.Land = new LandIdentifierModel() { Id = _languageCodes[relation.Country.ToUpper()] };
+            if (_countryCodes.ContainsKey(relation.Country.ToUpper()))
+                relatieModel.VestigingsAdres.Land = new LandIdentifierModel() { Id = _countryCodes[relation.Country.ToUpper()] };
             else
             {
                 response.Valid = false;
@@ -539,22 +539,22 @@ namespace AccountancyBookingLibrary.Services.WebService
         /// After a failed request the table stays empty, so the next call tries again. If the
         /// service returns a country code twice, the first id is kept.
         /// </summary>
-        private async Task<Result> GetLanguagesAsync()
+        private async Task<Result> GetCountriesAsync()
         {
             Result response = new Result() { Valid = true };
-            if (_languageCodes.Count > 0)
+            if (_countryCodes.Count > 0)
                 return response;
-            Response<LandModel[]> ledger = await _snelstartClient.Landen.GetAllAsync();
-            if (ledger.HttpStatusCode == HttpStatusCode.OK)
+            Response<LandModel[]> countries = await _snelstartClient.Landen.GetAllAsync();
+            if (countries.HttpStatusCode == HttpStatusCode.OK)
             {
-                foreach (LandModel langModel in ledger.Result)
-                    if (!_languageCodes.ContainsKey(langModel.Landcode))
-                        _languageCodes.Add(langModel.Landcode, langModel.Id);
+                foreach (LandModel landModel in countries.Result)
+                    if (!_countryCodes.ContainsKey(landModel.Landcode))
+                        _countryCodes.Add(landModel.Landcode, landModel.Id);
             }
             else
             {
                 response.Valid = false;
-                response.Errors.Add("Fout bij webservice opvragen landen " + ledger.ResponseBody);
+                response.Errors.Add("Fout bij webservice opvragen landen " + countries.ResponseBody);
             }
             return response;
         }
@@ -569,7 +569,7 @@ namespace AccountancyBookingLibrary.Services.WebService
         private async Task<Result> Check(Booking booking)
         {
             Result response = new Result() { Valid = false };
-            Result languages = await GetLanguagesAsync();
+            Result countries = await GetCountriesAsync();
             Task<Result> customer = CheckCustomerCodeAsync(booking.Relation);
             Task<Result>ledger = GetLedgerCodeAsync(booking.BookingRules);
             var tasks = new Task<Result>[] { customer, ledger };
@@ -578,7 +578,7 @@ namespace AccountancyBookingLibrary.Services.WebService
                 response.Valid= true;
             else
             {
-                response.Errors.AddRange(languages.Errors);
+                response.Errors.AddRange(countries.Errors);
                 foreach (var task in tasks)
                     response.Errors.AddRange(task.Result.Errors);
             }

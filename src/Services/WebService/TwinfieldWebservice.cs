@@ -250,9 +250,9 @@ namespace AccountancyBookingLibrary.Services.WebService
 
 
             //Get the XML doc
-            XElement transaction = CreateCustomer(relation);
+            XElement dimension = CreateCustomer(relation);
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(transaction.ToString());
+            doc.LoadXml(dimension.ToString());
 
 
             //Get the service
@@ -282,11 +282,11 @@ namespace AccountancyBookingLibrary.Services.WebService
             // The result starts invalid and becomes valid only when the relation check passes.
             Result response = new Result { Valid = false };
 
-            Result ledger = await CheckCustomerCodeAsync(booking.Relation);
-            if (ledger.Valid)
+            Result customer = await CheckCustomerCodeAsync(booking.Relation);
+            if (customer.Valid)
                 response.Valid = true;
             else
-                response.Errors.AddRange(ledger.Errors);
+                response.Errors.AddRange(customer.Errors);
             
             
 
@@ -338,40 +338,40 @@ namespace AccountancyBookingLibrary.Services.WebService
 
         private XElement CreateLineTotal(Booking booking)
         {
-            XElement transaction = new XElement("line", new XAttribute("type", "total"), new XAttribute("id", 1));
+            XElement line = new XElement("line", new XAttribute("type", "total"), new XAttribute("id", 1));
             // The total line books on the relation through dim2 and leaves dim1 empty, while the
             // detail lines fill dim1 with the ledger and leave dim2 empty.
-            transaction.Add(new XElement("dim1", string.Empty));
-            transaction.Add(new XElement("dim2", booking.Relation.Code));
+            line.Add(new XElement("dim1", string.Empty));
+            line.Add(new XElement("dim2", booking.Relation.Code));
             // The total line and the detail lines always take opposite sides: a purchase credits
             // the total and debits the details, and a sale does the reverse.
-            transaction.Add(new XElement("debitcredit", BookingType == BookingType.Purchase ? "credit" : "debit"));
-            transaction.Add(new XElement("value", booking.InvoicePrice));
-            transaction.Add(new XElement("description", booking.Description));
-            return transaction;
+            line.Add(new XElement("debitcredit", BookingType == BookingType.Purchase ? "credit" : "debit"));
+            line.Add(new XElement("value", booking.InvoicePrice));
+            line.Add(new XElement("description", booking.Description));
+            return line;
         }
 
         private XElement CreateLineDetail(BookingRule bookingRule, int counter, Booking booking)
         {
-            XElement transaction= new XElement("line", new XAttribute("type", "detail"), new XAttribute("id", counter));
-            transaction.Add(new XElement("dim1", bookingRule.Ledger));
-            transaction.Add(new XElement("dim2", string.Empty));
-            transaction.Add(new XElement("debitcredit", BookingType == BookingType.Purchase ? "debit" : "credit"));
-            transaction.Add(new XElement("value", bookingRule.PriceExclusive));
-            transaction.Add(new XElement("description", booking.Description));
-            transaction.Add(new XElement("vatcode", bookingRule.Btw.Card));
-            transaction.Add(new XElement("vatvalue", bookingRule.Btw.Price));
-            return transaction;
+            XElement line= new XElement("line", new XAttribute("type", "detail"), new XAttribute("id", counter));
+            line.Add(new XElement("dim1", bookingRule.Ledger));
+            line.Add(new XElement("dim2", string.Empty));
+            line.Add(new XElement("debitcredit", BookingType == BookingType.Purchase ? "debit" : "credit"));
+            line.Add(new XElement("value", bookingRule.PriceExclusive));
+            line.Add(new XElement("description", booking.Description));
+            line.Add(new XElement("vatcode", bookingRule.Btw.Card));
+            line.Add(new XElement("vatvalue", bookingRule.Btw.Price));
+            return line;
         }
 
         private XElement CreateCustomer(Relation relation)
         {
-            XElement dimensions = new XElement("dimension");
-            dimensions.Add(new XElement("office", _config.AdministrationCode));
-            dimensions.Add(new XElement("type", BookingType == BookingType.Sales ? "DEB" : "CRD"));
-            dimensions.Add(new XElement("name", relation.Name));
-            dimensions.Add(new XElement("shortname", relation.SearchCode));
-            dimensions.Add(new XElement("code", relation.Code));
+            XElement dimension = new XElement("dimension");
+            dimension.Add(new XElement("office", _config.AdministrationCode));
+            dimension.Add(new XElement("type", BookingType == BookingType.Sales ? "DEB" : "CRD"));
+            dimension.Add(new XElement("name", relation.Name));
+            dimension.Add(new XElement("shortname", relation.SearchCode));
+            dimension.Add(new XElement("code", relation.Code));
 
             XElement addresses = new XElement("addresses");
             
@@ -385,8 +385,8 @@ namespace AccountancyBookingLibrary.Services.WebService
             address.Add(new XElement("telephone", relation.Telephone));
 
             addresses.Add(address);
-            dimensions.Add(addresses);
-            return dimensions;
+            dimension.Add(addresses);
+            return dimension;
 
         }
 

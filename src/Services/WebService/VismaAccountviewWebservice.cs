@@ -151,7 +151,7 @@ namespace AccountancyBookingLibrary.Services.WebService
                 { "redirect_uri", RedirectUrl },
             };
             var content = new FormUrlEncodedContent(values);
-            requestMessage.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", header);
+            requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Basic", header);
             requestMessage.Content = content;
             HttpResponseMessage response = await Client.SendAsync(requestMessage);
             string responseString = await response.Content.ReadAsStringAsync();
@@ -868,7 +868,7 @@ namespace AccountancyBookingLibrary.Services.WebService
             decimal vatAmount = 0;
 
             SupplierInvoice supplierInvoice = new SupplierInvoice();
-            List<SupplierRow> rows = new List<SupplierRow>(); ;
+            List<SupplierRow> rows = new List<SupplierRow>();
             var row = new SupplierRow();
             row.DebetAmount = 0;
             // The supplier counter row is credited with the invoice total, while the rule rows
@@ -1004,8 +1004,8 @@ namespace AccountancyBookingLibrary.Services.WebService
                 CalvadorResult<Supplier> createSupplierResult = await CreateSupplier(relation);
                 if (createSupplierResult.Valid)
                 {
-                    string customerJson = JsonConvert.SerializeObject(createSupplierResult.Result);
-                    supplierResult = await PostProtectedResource("/v2/suppliers", customerJson);
+                    string supplierJson = JsonConvert.SerializeObject(createSupplierResult.Result);
+                    supplierResult = await PostProtectedResource("/v2/suppliers", supplierJson);
                     if (supplierResult.Valid)
                     {
                         // The created supplier's Id is read from the top level of the POST
