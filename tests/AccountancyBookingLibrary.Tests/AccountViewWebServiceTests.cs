@@ -11,7 +11,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// W7 and O2: AccountView bookings and sign-in against the local stand-in (App.config points
+    /// AccountView bookings and sign-in against the local stand-in (App.config points
     /// AccountViewApiUrl at it).
     /// </summary>
     public class AccountViewWebServiceTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// W2: Cash bookings through SOAP against the local stand-in (App.config points CashUrl at it).
+    /// Cash bookings through SOAP against the local stand-in (App.config points CashUrl at it).
     /// </summary>
     public class CashWebServiceTests : IDisposable
     {

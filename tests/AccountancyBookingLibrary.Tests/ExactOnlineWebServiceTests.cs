@@ -11,7 +11,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// W8 and O3: Exact Online bookings and sign-in against the local stand-in (App.config points
+    /// Exact Online bookings and sign-in against the local stand-in (App.config points
     /// ExactOnlineApiUrl at it).
     /// </summary>
     public class ExactOnlineWebServiceTests : IDisposable

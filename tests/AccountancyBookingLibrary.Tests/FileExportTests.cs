@@ -14,7 +14,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// F1-F19: two bookings through each file service, then the file as the package reads it.
+    /// Two bookings through each file service, then the file as the package reads it.
     /// </summary>
     public class FileExportTests
     {
@@ -37,7 +37,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F1_Cash_xml_holds_header_rule_and_vat_records()
+        public async Task Cash_xml_holds_header_rule_and_vat_records()
         {
             IBookingService service = BookingServiceFactory.CreateCashFileService();
             FileResult file = await Sample.BookTwo(service, BookingType.Sales);
@@ -67,7 +67,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F2_TsAgro_csv_numbers_rules_after_the_header()
+        public async Task TsAgro_csv_numbers_rules_after_the_header()
         {
             IBookingService service = BookingServiceFactory.CreateTsAgroFileService();
             ((IHasPeriod)service).SetPeriod(3);
@@ -93,7 +93,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F3_Snelstart_csv_books_debit_and_credit_by_type()
+        public async Task Snelstart_csv_books_debit_and_credit_by_type()
         {
             IBookingService service = BookingServiceFactory.CreateSnelstartCSVFileservice();
             FileResult file = await Sample.BookTwo(service, BookingType.Sales);
@@ -112,7 +112,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F4_Snelstart_excel_sheet_reads_back_with_the_same_columns()
+        public async Task Snelstart_excel_sheet_reads_back_with_the_same_columns()
         {
             IBookingService service = BookingServiceFactory.CreateSnelstartExcelFileservice();
             FileResult file = await Sample.BookTwo(service, BookingType.Purchase);
@@ -134,7 +134,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F5_Afas_csv_writes_relation_rule_and_vat_lines()
+        public async Task Afas_csv_writes_relation_rule_and_vat_lines()
         {
             IBookingService service = BookingServiceFactory.CreateAsafCSVlFileservice();
             FileResult file = await Sample.BookTwo(service, BookingType.Sales);
@@ -154,7 +154,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F6_Exact_csv_puts_the_relation_in_the_debtor_or_creditor_column()
+        public async Task Exact_csv_puts_the_relation_in_the_debtor_or_creditor_column()
         {
             IBookingService service = BookingServiceFactory.CreateExactCSVDefaultlFileservice();
             FileResult file = await Sample.BookTwo(service, BookingType.Sales);
@@ -172,7 +172,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F7_Exact_Dorvinix_csv_is_semicolon_separated_without_vat_amounts()
+        public async Task Exact_Dorvinix_csv_is_semicolon_separated_without_vat_amounts()
         {
             IBookingService service = BookingServiceFactory.CreateExactCSVHuttenlFileservice();
             FileResult file = await Sample.BookTwo(service, BookingType.Purchase);
@@ -186,7 +186,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F8_Exact_Online_xml_writes_account_lines_and_period()
+        public async Task Exact_Online_xml_writes_account_lines_and_period()
         {
             IBookingService service = BookingServiceFactory.CreateExactOnlineXMLDefaultFileservice(false);
             ((IHasPeriod)service).SetPeriod(3);
@@ -229,7 +229,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F9_Exact_Online_MDL_xml_adds_vat_lines_per_card()
+        public async Task Exact_Online_MDL_xml_adds_vat_lines_per_card()
         {
             IBookingService service = BookingServiceFactory.CreateExactOnlineMDLXMLFileservice(false);
             ((IHasPeriod)service).SetPeriod(4);
@@ -251,7 +251,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F10_Exact_Globe_xml_books_rules_with_vat_on_the_debtor()
+        public async Task Exact_Globe_xml_books_rules_with_vat_on_the_debtor()
         {
             IBookingService service = BookingServiceFactory.CreateExactGlobeFileservice(false);
             ((IHasPeriod)service).SetPeriod(3);
@@ -285,7 +285,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F11_King_Wijntjes_xml_uses_the_book_date()
+        public async Task King_Wijntjes_xml_uses_the_book_date()
         {
             IBookingService service = BookingServiceFactory.CreateKingWijntjesFileservice();
             ((IHasBookDate)service).SetBookDate(new DateTime(2024, 4, 1));
@@ -309,7 +309,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F12_King_Business_xml_uses_the_customer_card_as_journal()
+        public async Task King_Business_xml_uses_the_customer_card_as_journal()
         {
             IBookingService service = BookingServiceFactory.CreateKingBusinessFileservice();
             ((IHasBookDate)service).SetBookDate(new DateTime(2024, 4, 1));
@@ -346,7 +346,7 @@ namespace AccountancyBookingLibrary.Tests
         };
 
         [Fact]
-        public async Task F13_Abab_xml_holds_relations_and_journal_pages_and_checks_its_settings()
+        public async Task Abab_xml_holds_relations_and_journal_pages_and_checks_its_settings()
         {
             IBookingService service = BookingServiceFactory.CreateAbabFileservice(AbabConfig());
             Assert.True((await service.ValidateConfigSettings()).Valid);
@@ -382,7 +382,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F14_Twinfield_excel_goes_through_the_spreadsheet_conversion()
+        public async Task Twinfield_excel_goes_through_the_spreadsheet_conversion()
         {
             IBookingService service = BookingServiceFactory.CreateTwinfFieldExcelFileService();
             ((IHasPeriod)service).SetPeriod(3);
@@ -402,7 +402,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F15_Yob_xml_writes_one_transact_per_rule()
+        public async Task Yob_xml_writes_one_transact_per_rule()
         {
             IBookingService service = BookingServiceFactory.CreateYobFileService();
             ((IHasPeriod)service).SetPeriod(3);
@@ -417,7 +417,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F16_Muis_xml_signs_amounts_by_type_and_carries_period_and_year()
+        public async Task Muis_xml_signs_amounts_by_type_and_carries_period_and_year()
         {
             IBookingService service = BookingServiceFactory.CreateMuisFileService();
             ((IHasPeriod)service).SetPeriod(3);
@@ -437,7 +437,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F17_Visma_eAccounting_csv_writes_a_line_per_rule_including_vat()
+        public async Task Visma_eAccounting_csv_writes_a_line_per_rule_including_vat()
         {
             IBookingService service = BookingServiceFactory.CreateVismaEAccountingFileService();
             FileResult file = await Sample.BookTwo(service, BookingType.Sales);
@@ -451,7 +451,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F18_Reeleezee_xml_writes_an_invoice_per_rule()
+        public async Task Reeleezee_xml_writes_an_invoice_per_rule()
         {
             IBookingService service = BookingServiceFactory.CreateReeleezeeFileService();
             FileResult file = await Sample.BookTwo(service, BookingType.Sales);
@@ -470,7 +470,7 @@ namespace AccountancyBookingLibrary.Tests
         }
 
         [Fact]
-        public async Task F19_Without_a_package_every_booking_is_refused()
+        public async Task Without_a_package_every_booking_is_refused()
         {
             foreach (IBookingService service in new[] { BookingServiceFactory.CreateNullFileservice(), BookingServiceFactory.CreateExactCSVInclFileservice() })
             {

@@ -11,7 +11,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// W4: iMUIS bookings through SOAP against the local stand-in (App.config points MuisUrl at
+    /// iMUIS bookings through SOAP against the local stand-in (App.config points MuisUrl at
     /// it).
     /// </summary>
     public class MuisWebServiceTests : IDisposable

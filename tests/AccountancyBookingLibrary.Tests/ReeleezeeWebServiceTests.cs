@@ -11,7 +11,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// W5: Reeleezee imports through SOAP against the local stand-in (App.config points
+    /// Reeleezee imports through SOAP against the local stand-in (App.config points
     /// ReeleezeeUrl at it).
     /// </summary>
     public class ReeleezeeWebServiceTests : IDisposable

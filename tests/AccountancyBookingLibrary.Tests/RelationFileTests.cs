@@ -8,7 +8,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// R1-R10: debtor and creditor files through RelationServiceFactory.
+    /// Debtor and creditor files through RelationServiceFactory.
     /// </summary>
     public class RelationFileTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// W1: SnelStart bookings against the in-memory administration of the client stand-in.
+    /// SnelStart bookings against the in-memory administration of the client stand-in.
     /// </summary>
     public class SnelStartWebServiceTests
     {

@@ -16,7 +16,7 @@ namespace AccountancyBookingLibrary.Tests
     /// <summary>
     /// Runs once, before any test. The tests run under the Dutch culture, the one the library
     /// writes its amounts for. Mono takes an AppDomain other than the default one for an ASP.NET
-    /// application: the first use of System.Web there (an HttpRequest, as the OAuth jobs need)
+    /// application: the first use of System.Web there (an HttpRequest, as the sign-in tests need)
     /// hands the configuration to the web configuration, which drops the test project's
     /// App.config settings that point the web services at the stand-ins. So System.Web is started
     /// here once and the application configuration put back.

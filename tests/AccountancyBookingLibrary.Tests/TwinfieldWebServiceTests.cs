@@ -12,7 +12,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// W3 and O4: Twinfield bookings and sign-in against the in-memory office of the client
+    /// Twinfield bookings and sign-in against the in-memory office of the client
     /// stand-in.
     /// </summary>
     public class TwinfieldWebServiceTests

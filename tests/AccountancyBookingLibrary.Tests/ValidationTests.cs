@@ -7,7 +7,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// V1: DoBookingWithValidation refuses an incomplete booking with the Dutch messages, and the
+    /// DoBookingWithValidation refuses an incomplete booking with the Dutch messages, and the
     /// checks follow what each service switches on.
     /// </summary>
     public class ValidationTests

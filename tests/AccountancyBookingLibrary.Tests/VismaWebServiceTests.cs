@@ -11,7 +11,7 @@ using Xunit;
 namespace AccountancyBookingLibrary.Tests
 {
     /// <summary>
-    /// W6 and O1: Visma eAccounting bookings and sign-in against the local stand-in (App.config
+    /// Visma eAccounting bookings and sign-in against the local stand-in (App.config
     /// points VismaApiUrl and VismaAuthUrl at it).
     /// </summary>
     public class VismaWebServiceTests : IDisposable
