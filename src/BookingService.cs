@@ -77,7 +77,7 @@ namespace AccountancyBookingLibrary
                 result.Valid = false;
                 result.Errors.Add("Er is iets misgegaan. Neem contact op met Calvador.");
             }
-            return await Task.FromResult(result);
+            return result;
         }
 
         public SoftwareService GetName() => Name;

@@ -49,7 +49,7 @@ namespace AccountancyBookingLibrary.Services.WebService
         public override async Task<Result> ValidateConfigSettings()
         {
            await _snelstartClient.AuthorizeAsync();
-           return await Task.FromResult(new Result() { Valid = true } );
+           return new Result() { Valid = true };
         }
 
         /// <summary>

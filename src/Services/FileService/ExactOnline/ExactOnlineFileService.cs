@@ -249,9 +249,9 @@ namespace AccountancyBookingLibrary.Services.FileService.ExactOnline
 
         protected static XElement CreateReference(string invoiceNumber)
         {
-            var _Reference = new XElement("References");
-            _Reference.Add(new XElement("YourRef", invoiceNumber));
-            return _Reference;
+            var references = new XElement("References");
+            references.Add(new XElement("YourRef", invoiceNumber));
+            return references;
         }
 
         protected static XElement CreateQuantity(decimal quantity)
