@@ -49,7 +49,7 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
                 List<XElement> data = new List<XElement>();
 
                 // Rule lines use the element name R301, the same as the header.
-                XElement r302 = new XElement("R301");
+                XElement ruleLine = new XElement("R301");
                 XElement f201 = new XElement("F201", bookingRule.Ledger.SetMaxLenght(6));
                 data.Add(f201);
                 XElement f302 = new XElement("F302", string.Format("{0:yyMMdd}", booking.InvoiceDate));
@@ -90,15 +90,15 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
                 XElement f911 = new XElement("F911", bookingRule.ProjectCode.SetMaxLenght(3));
                 data.Add(f911);
 
-                r302.Add(data);
-                cash.Add(r302);
+                ruleLine.Add(data);
+                cash.Add(ruleLine);
             }
 
             // One VAT line per card. F305 holds the summed net amount and F307 the summed VAT,
             // both negated for sales.
             foreach (KeyValuePair<string, BookingRule> keyValuePair in bookingRules)
             {
-                XElement r302 = new XElement("R301");
+                XElement vatLine = new XElement("R301");
                 List<XElement> data = new List<XElement>();
 
                 XElement f201 = new XElement("F201", keyValuePair.Key.SetMaxLenght(6));
@@ -120,8 +120,8 @@ namespace AccountancyBookingLibrary.Services.Shared.Cash
                 data.Add(f306);
                 XElement f901 = new XElement("F901", booking.JournalCode.SetMaxLenght(6));
                 data.Add(f901);
-                r302.Add(data);
-                cash.Add(r302);
+                vatLine.Add(data);
+                cash.Add(vatLine);
             }
 
             return cash;

@@ -36,9 +36,9 @@ namespace AccountancyBookingLibrary.Services.WebService.CashUtility
             XElement f106 = new XElement("F0106", relation.Fax.ToUpper().SetMaxLenght(35));
             XElement f105 = new XElement("F0105", (relation.Street + " " + relation.HouseNumber).SetMaxLenght(35));
             XElement f110 = new XElement("F0110", relation.Iban.ToUpper().SetMaxLenght(34));
-            XElement f147 = new XElement("F1479", relation.Kvk.ToUpper().SetMaxLenght(12));
+            XElement f1479 = new XElement("F1479", relation.Kvk.ToUpper().SetMaxLenght(12));
             // Mobile is cut to 10 characters, unlike the 35 used for the other phone fields.
-            XElement f119 = new XElement("F1197", relation.Mobile.SetMaxLenght(10));
+            XElement f1197 = new XElement("F1197", relation.Mobile.SetMaxLenght(10));
             XElement f103 = new XElement("F0103", relation.Name.SetMaxLenght(35));
             XElement f108 = new XElement("F0108", relation.Telephone.ToUpper().SetMaxLenght(35));
             XElement f671 = new XElement("F0671", relation.WebsiteUrl.SetMaxLenght(35));
@@ -53,8 +53,8 @@ namespace AccountancyBookingLibrary.Services.WebService.CashUtility
             data.Add(f106);
             data.Add(f105);
             data.Add(f110);
-            data.Add(f147);
-            data.Add(f119);
+            data.Add(f1479);
+            data.Add(f1197);
             data.Add(f103);
             data.Add(f108);
             data.Add(f671);
